@@ -287,7 +287,7 @@ namespace BelneLix
         {
           "--port=" + port, "-U", "-e", "-w", "-o",
           "0x" + Num(data, "start").ToString("X"), loader, "-R"
-        }, 60000);
+        }, 60000, null, null);
         TryDelete(loader);
         if (written.TimedOut) throw new UploadException("bossac timed out writing the Selletec loader.");
         if (written.ExitCode != 0) throw new UploadException("bossac didn't write the Selletec loader: " + written.Tail(2));
@@ -310,7 +310,7 @@ namespace BelneLix
         ToolRun flashed = ToolRunner.Run(DfuUtilExe(), new List<string>
         {
           "--device", "2341:0069,:2341:0369", "-D", dfuImage, "-a", "0", "-Q"
-        }, 60000);
+        }, 60000, null, null);
         TryDelete(dfuImage);
         if (flashed.TimedOut) throw new UploadException("dfu-util timed out writing the Selletec loader.");
         if (flashed.ExitCode != 0) throw new UploadException("dfu-util didn't write the Selletec loader: " + flashed.Tail(2));
@@ -324,7 +324,7 @@ namespace BelneLix
         {
           "-f", "interface/stlink.cfg", "-f", "target/stm32f1x.cfg",
           "-c", "program " + hexFile.Replace("\\", "/") + " verify reset exit 0x08000000"
-        }, 60000);
+        }, 60000, null, null);
         TryDelete(hexFile);
         if (programmed.TimedOut) throw new UploadException("ST-Link timed out writing the Selletec loader.");
         if (programmed.ExitCode != 0) throw new UploadException("The ST-Link didn't write the Selletec loader - is the probe connected? " + programmed.Tail(2));

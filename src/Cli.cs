@@ -39,13 +39,14 @@ namespace BelneLix
         /// </summary>
         public static Action<string> PortResume;
 
-        // True when any argument other than --tray or --studio is given: a
-        // program launched with CLI arguments behaves like a CLI.
+        // True when any argument other than --tray, --studio or --updated (the
+        // update script's restart) is given: a program launched with CLI
+        // arguments behaves like a CLI.
         public static bool IsCli(string[] args)
         {
-            // Null or empty arguments, or only --tray and --studio, keep the desktop launcher. Any
+            // Null or empty arguments, or only the launcher flags, keep the desktop launcher. Any
             // other argument, even one Parse will refuse, makes this a CLI run.
-            return args != null && args.Any(a => a != "--tray" && a != "--studio");
+            return args != null && args.Any(a => a != "--tray" && a != "--studio" && a != "--updated");
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace BelneLix
     {
         const int PollMs = 2000;
         // USB\VID_2341&PID_0043\... and FTDIBUS\VID_0403+PID_6001+A50285BIA\...
-        static readonly Regex UsbIds = new Regex(@"VID_([0-9A-Fa-f]{4})[&+]PID_([0-9A-Fa-f]{4})");
+        static readonly Regex UsbIds = new Regex(@"VID_([0-9A-F]{4})[&+]PID_([0-9A-F]{4})", RegexOptions.IgnoreCase);
         static readonly Regex PortSuffix = new Regex(@"\s*\(COM\d+\)$", RegexOptions.IgnoreCase);
 
         readonly object gate = new object();

@@ -70,7 +70,7 @@ namespace BelneLix
         readonly Button serialClose = Btn("Close");
         readonly TextBox serialLine = new TextBox();
         readonly Button serialSend = Btn("Send");
-        readonly TextBox serialOut = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
+        readonly TextBox serialOut = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Panel, ForeColor = Fore };
         readonly Label serialState = new Label();
         // Settings.
         readonly TextBox serverUrl = new TextBox();
@@ -310,7 +310,7 @@ namespace BelneLix
             var inst = installer.Snapshot();
             if (admin.Installer != null) lines.Add("Installer " + admin.Installer.VersionName + ": " + inst["phase"] +
                 (inst["error"] == null ? "" : " - " + inst["error"]));
-            if (server.Builds || server.Ai) lines.Add("Builds " + (server.Builds ? "on" : "off") + ", AI " + (server.Ai ? "on" : "off") + ".");
+            if (server.Unlocked) lines.Add("Builds " + (server.Builds ? "on" : "off") + ", AI " + (server.Ai ? "on" : "off") + ".");
             updateText.Text = string.Join("\r\n", lines);
             updateNow.Visible = u != null && updater.State != Updater.Phase.Downloading;
             repair.Visible = admin.Installer != null && installer.State != InstallerRepair.Phase.Downloading;

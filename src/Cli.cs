@@ -1203,15 +1203,19 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
         {
             var link = new ServerLink(Settings.Load());
             link.Start();
-            // Waits up to 25,000 ms, checking every 200 ms, for the link to unlock. If it doesn't,
-            // a 503 in the usual ok/error shape is made up so FetchModels handles it like any
-            // refusal.
-            var until = Clock.Now + 25000;
-            while (!link.Unlocked && Clock.Now < until) Thread.Sleep(200);
-            if (!link.Unlocked)
-                return new ApiResult { Status = 503, Body = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
-                    { { "ok", false }, { "error", "Can't reach the Obdavik - the model list is on it. " + (link.Message ?? "") } }) };
-            return link.AppGet("models.php", 30000);
+            try
+            {
+                // Waits up to 25,000 ms, checking every 200 ms, for the link to unlock. If it doesn't,
+                // a 503 in the usual ok/error shape is made up so FetchModels handles it like any
+                // refusal.
+                var until = Clock.Now + 25000;
+                while (!link.Unlocked && Clock.Now < until) Thread.Sleep(200);
+                if (!link.Unlocked)
+                    return new ApiResult { Status = 503, Body = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+                        { { "ok", false }, { "error", "Can't reach the Obdavik - the model list is on it. " + (link.Message ?? "") } }) };
+                return link.AppGet("models.php", 30000);
+            }
+            finally { link.Stop(); }
         }
 
         // The answer as a document on success, or null with the error code and
@@ -1576,12 +1580,16 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
         {
             var link = new ServerLink(Settings.Load());
             link.Start();
-            var until = Clock.Now + 25000;
-            while (!link.Unlocked && Clock.Now < until) Thread.Sleep(200);
-            if (!link.Unlocked)
-                return new ApiResult { Status = 503, Body = "{\"ok\":false,\"error\":\"Can't reach the Obdavik - a build runs on it. " + (link.Message ?? "") + "\"}" };
-            // The compile is given up to 300,000 ms (5 minutes).
-            return link.AppPost("compile.php", fields, 300000);
+            try
+            {
+                var until = Clock.Now + 25000;
+                while (!link.Unlocked && Clock.Now < until) Thread.Sleep(200);
+                if (!link.Unlocked)
+                    return new ApiResult { Status = 503, Body = "{\"ok\":false,\"error\":\"Can't reach the Obdavik - a build runs on it. " + (link.Message ?? "") + "\"}" };
+                // The compile is given up to 300,000 ms (5 minutes).
+                return link.AppPost("compile.php", fields, 300000);
+            }
+            finally { link.Stop(); }
         }
 
         // A .ino file, or a folder of sketch files (.ino/.h/.hpp/.c/.cpp, 20 at
@@ -1679,31 +1687,35 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
             var settings = Settings.Load();
             var link = new ServerLink(settings);
             link.Start();
-            var until = Clock.Now + 25000;
-            while (!link.Unlocked && Clock.Now < until) Thread.Sleep(200);
-            if (!link.Unlocked)
+            try
             {
-                Console.WriteLine("Can't reach the Obdavik - the burn needs it for the bootloader image. " + (link.Message ?? ""));
-                return 1;
-            }
-            var burner = new IspBurner(link.Action, BoardWatcher.Query, (who, what, ok, ms, result) => { });
-            burner.Burn(port, cmd.What);
-            string last = null;
-            // Polls every 300 ms and prints a message only when it changes. The loop returns on
-            // status "done" or "failed"; a null snapshot keeps waiting.
-            while (true)
-            {
-                var snap = burner.Snapshot();
-                if (snap != null)
+                var until = Clock.Now + 25000;
+                while (!link.Unlocked && Clock.Now < until) Thread.Sleep(200);
+                if (!link.Unlocked)
                 {
-                    var status = Convert.ToString(snap["status"]);
-                    var message = Convert.ToString(snap["message"]);
-                    if (message != last) { Console.WriteLine(message); last = message; }
-                    if (status == "done") return 0;
-                    if (status == "failed") return 1;
+                    Console.WriteLine("Can't reach the Obdavik - the burn needs it for the bootloader image. " + (link.Message ?? ""));
+                    return 1;
                 }
-                Thread.Sleep(300);
+                var burner = new IspBurner(link.Action, BoardWatcher.Query, (who, what, ok, ms, result) => { });
+                burner.Burn(port, cmd.What);
+                string last = null;
+                // Polls every 300 ms and prints a message only when it changes. The loop returns on
+                // status "done" or "failed"; a null snapshot keeps waiting.
+                while (true)
+                {
+                    var snap = burner.Snapshot();
+                    if (snap != null)
+                    {
+                        var status = Convert.ToString(snap["status"]);
+                        var message = Convert.ToString(snap["message"]);
+                        if (message != last) { Console.WriteLine(message); last = message; }
+                        if (status == "done") return 0;
+                        if (status == "failed") return 1;
+                    }
+                    Thread.Sleep(300);
+                }
             }
+            finally { link.Stop(); }
         }
 
         // True: --yes, or the answer was "y". False: anything else, including
@@ -2060,12 +2072,16 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
         {
             var link = new ServerLink(Settings.Load());
             link.Start();
-            var until = Clock.Now + 25000;
-            while (!link.Unlocked && Clock.Now < until) Thread.Sleep(200);
-            if (!link.Unlocked)
-                return new ApiResult { Status = 503, Body = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
-                    { { "ok", false }, { "error", "Can't reach the Obdavik - " + what + " is on it. " + (link.Message ?? "") } }) };
-            return link.AppPost(path, fields, timeoutMs);
+            try
+            {
+                var until = Clock.Now + 25000;
+                while (!link.Unlocked && Clock.Now < until) Thread.Sleep(200);
+                if (!link.Unlocked)
+                    return new ApiResult { Status = 503, Body = new JavaScriptSerializer().Serialize(new Dictionary<string, object>
+                        { { "ok", false }, { "error", "Can't reach the Obdavik - " + what + " is on it. " + (link.Message ?? "") } }) };
+                return link.AppPost(path, fields, timeoutMs);
+            }
+            finally { link.Stop(); }
         }
 
         // One server answer as a doc on success, or null with the error code

@@ -490,6 +490,7 @@ namespace BelneLix
             if (studio != null && !studio.IsDisposed) studio.Close();
             tray.Visible = false;
             hub.Dispose();
+            server.Stop();
             Application.Exit();
         }
 

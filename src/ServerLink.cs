@@ -156,6 +156,16 @@ namespace BelneLix
             timer = new Timer(delegate { Tick(); }, null, 0, 5000);
         }
 
+        /// <summary>
+        /// Stops the heartbeat and waits out a check that is under way, so nothing is left talking
+        /// to the server once the app or a command is done with it.
+        /// </summary>
+        public void Stop()
+        {
+            if (timer != null) timer.Dispose();
+            while (Interlocked.CompareExchange(ref busy, 1, 0) != 0) Thread.Sleep(20);
+        }
+
         /// <summary>The address calls go to, for the desktop's own requests.</summary>
         public string ServerUrl { get { return settings.ServerUrl; } }
 

@@ -166,6 +166,7 @@ namespace BelneLix.Tests
                 fake.Download = Encoding.ASCII.GetBytes("#!/bin/sh");
                 repair.Start(new UpdateOffer { VersionCode = 3, Sha256 = Sha(fake.Download), Url = "app-download.php?app=setup&v=3" });
                 Assert.Contains("not a Windows program", Wait(repair.Snapshot));
+                link.Stop();
             }
         }
     }

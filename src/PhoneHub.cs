@@ -241,7 +241,7 @@ namespace BelneLix
             PhoneSession s;
             // The newest session for the phone is used, though Hello already keeps at most one.
             lock (sessions) s = sessions.LastOrDefault(x => x.Id == phoneId);
-            if (s != null) Send(s.Socket, m);
+            if (s != null) SendTo(s, m);
         }
 
         public void Forget(string phoneId)

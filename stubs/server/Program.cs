@@ -216,6 +216,12 @@ namespace SelletecStandIn
             catch (Exception e) { r = Error(500, "server_error", "The stand-in failed: " + e.Message); Console.WriteLine(e); }
             try
             {
+                var answer = r.Body as Dictionary<string, object>;
+                if (r.Status == 200 && Bool(c.Body, "stream", false) && answer != null && answer.ContainsKey("reply"))
+                {
+                    Stream(ctx, answer);
+                    return;
+                }
                 byte[] b = Encoding.UTF8.GetBytes(json.Serialize(r.Body));
                 ctx.Response.StatusCode = r.Status;
                 ctx.Response.ContentType = "application/json; charset=utf-8";
@@ -226,6 +232,31 @@ namespace SelletecStandIn
             catch (Exception) { }
             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + c.Method + " " + c.Path +
                 (c.Body.ContainsKey("action") ? " " + c.Body["action"] : "") + " -> " + r.Status + " (" + watch.ElapsedMilliseconds + " ms)");
+        }
+
+        // {"stream": true}: the reply as it is "written", one ndjson line a few words at a time
+        // ({"t":"delta","text":...}), then the whole answer as the last line ({"t":"done",...}).
+        void Stream(HttpListenerContext ctx, Dictionary<string, object> answer)
+        {
+            ctx.Response.StatusCode = 200;
+            ctx.Response.ContentType = "application/x-ndjson; charset=utf-8";
+            ctx.Response.SendChunked = true;
+            var words = Convert.ToString(answer["reply"]).Split(' ');
+            Action<Dictionary<string, object>> line = m =>
+            {
+                byte[] b = Encoding.UTF8.GetBytes(json.Serialize(m) + "\n");
+                ctx.Response.OutputStream.Write(b, 0, b.Length);
+                ctx.Response.OutputStream.Flush();
+            };
+            for (int i = 0; i < words.Length; i += 4)
+            {
+                line(new Dictionary<string, object> { { "t", "delta" }, { "text", string.Join(" ", words.Skip(i).Take(4)) + (i + 4 < words.Length ? " " : "") } });
+                Thread.Sleep(40);
+            }
+            var done = new Dictionary<string, object>(answer);
+            done["t"] = "done";
+            line(done);
+            ctx.Response.OutputStream.Close();
         }
 
         Reply Handle(Call c)

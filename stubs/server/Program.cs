@@ -140,7 +140,7 @@ namespace SelletecStandIn
     {
         static readonly string[] Known = {
             "session.php", "boards.php", "app-version.php", "models.php", "compile.php", "simulate.php",
-            "ai.php", "libraries.php", "account.php", "oauth.php", "relay.php" };
+            "ai.php", "libraries.php", "account.php", "oauth.php", "relay.php", "site.php" };
 
         readonly string settingsFile, dataDir;
         readonly object gate = new object();
@@ -203,6 +203,15 @@ namespace SelletecStandIn
                 Key = ctx.Request.Headers["X-Bridge-Key"],
                 BaseUrl = ctx.Request.Url.GetLeftPart(UriPartial.Authority) + "/"
             };
+            if (ctx.Request.Url.AbsolutePath == "/packs/" + PackName + ".zip")
+            {
+                byte[] zip = File.ReadAllBytes(PackFile);
+                ctx.Response.ContentType = "application/zip";
+                ctx.Response.ContentLength64 = zip.Length;
+                ctx.Response.OutputStream.Write(zip, 0, zip.Length);
+                ctx.Response.OutputStream.Close();
+                return;
+            }
             Reply r;
             try
             {
@@ -288,7 +297,8 @@ namespace SelletecStandIn
                 case "ai.php": return Ai(c, cfg);
                 case "libraries.php": return Libraries(c);
                 case "account.php": return Account(c, cfg);
-                case "oauth.php": return OAuth(c);
+                case "oauth.php": return OAuth(c, cfg);
+                case "site.php": return Site(c);
                 default: return Relay(c);
             }
         }
@@ -340,8 +350,11 @@ namespace SelletecStandIn
 
         // The Google sign-in stand-in: any code signs this device in; the name is the one sent, or
         // one made from the code.
-        Reply OAuth(Call c)
+        Reply OAuth(Call c, Dictionary<string, object> cfg)
         {
+            // The id Studio starts a Google sign-in with; Google itself can't be reached from here.
+            if (Str(c.Body, "action") == "client")
+                return Ok(D("clientId", Str(cfg, "googleClientId") ?? "1-selletecstandin.apps.googleusercontent.com"));
             if (Str(c.Body, "action") == "signout")
             {
                 lock (gate) { c.Device.User = null; Save(); }
@@ -352,6 +365,36 @@ namespace SelletecStandIn
             string name = Str(c.Body, "name") ?? "Google user " + Hash(code).Substring(0, 6);
             lock (gate) { c.Device.User = name; Save(); }
             return Ok(D("user", D("name", name)));
+        }
+
+        // Studio's offline build packs: one, the AVR bootloaders arduino-core-avr installs, zipped
+        // once and served from /packs/ with its size and SHA-256.
+        const string PackName = "avr-bootloaders";
+        static readonly string BootloaderDir = "/usr/share/arduino/hardware/arduino/avr/bootloaders";
+
+        string PackFile
+        {
+            get
+            {
+                string zip = Path.Combine(dataDir, "packs", PackName + ".zip");
+                lock (gate)
+                    if (!File.Exists(zip))
+                    {
+                        Directory.CreateDirectory(Path.GetDirectoryName(zip));
+                        System.IO.Compression.ZipFile.CreateFromDirectory(BootloaderDir, zip + ".tmp");
+                        File.Move(zip + ".tmp", zip);
+                    }
+                return zip;
+            }
+        }
+
+        Reply Site(Call c)
+        {
+            if (Str(c.Body, "action") != "packs") return Error(400, "bad_request", "site.php here answers {action:\"packs\"} only.");
+            if (!Directory.Exists(BootloaderDir)) return Ok(D("packs", new List<object>()));
+            byte[] zip = File.ReadAllBytes(PackFile);
+            var file = D("name", PackName + ".zip", "url", c.BaseUrl + "packs/" + PackName + ".zip", "sha256", Sha256(zip), "size", zip.Length);
+            return Ok(D("packs", new List<object> { D("name", PackName, "files", new List<object> { file }) }));
         }
 
         Reply Crash(Call c)

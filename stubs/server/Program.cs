@@ -23,7 +23,10 @@
 //   ai.php         {mode, board, prompt, files?, model?} -> reply, files, mode, model, charged.
 //   libraries.php  {action: search (q) | installed | examples (name)}.
 //   account.php    {action: "me"} -> signedIn, wallet {coins, usage {session, week}, free, prices, plan}.
-//   oauth.php      {code, name?} signs this device in (Google sign-in stand-in); {action:"signout"}.
+//   oauth.php      {code, name?} signs this device in (Google sign-in stand-in); {action:"signout"};
+//                  {action:"client"} -> clientId (settings: googleClientId).
+//   site.php       {action:"packs"} -> Studio's offline pack: the AVR bootloaders, zipped, served
+//                  from /packs/avr-bootloaders.zip with its size and sha256.
 //   crash.php      a crash report, kept as a file under <data>/crashes.
 //   relay.php      {action, ...} - see Relay.cs for the desktop's and the phone's actions.
 // Builds and AI answers are counted per device: free use per day, then coins (402 with none), and

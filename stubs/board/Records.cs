@@ -5,9 +5,7 @@
 //   HKLM\SYSTEM\CurrentControlSet\Enum\USB\VID_v&PID_p\<instance>   FriendlyName "<name> (COMn)"
 //                                 ...\<instance>\Device Parameters    PortName = "COMn"
 // The files are written here rather than through Microsoft.Win32.Registry so each change appears
-// whole (a reader that caches a half-written key would never see its PortName), and the VID/PID
-// key also gets the upper-case name Windows shows, as a link: Mono lists key names as the folders
-// are named, but opens them lower-cased.
+// whole (a reader that caches a half-written key would never see its PortName).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -85,8 +83,6 @@ namespace SelletecBoards
             string inst = Path.Combine(dir, Instance(b));
             if (Directory.Exists(inst)) Directory.Delete(inst, true);
             Directory.Move(stage, inst);
-            string link = Path.Combine(UsbBus, idsName);
-            if (!File.Exists(link) && !Directory.Exists(link)) Pty.symlink(idsName.ToLowerInvariant(), link);
         }
 
         static void RemoveDevice(Board b, string vid, string pid)
@@ -94,11 +90,7 @@ namespace SelletecBoards
             string idsName = "VID_" + vid + "&PID_" + pid, dir = Path.Combine(UsbBus, idsName.ToLowerInvariant());
             string inst = Path.Combine(dir, Instance(b));
             if (Directory.Exists(inst)) Directory.Delete(inst, true);
-            if (Directory.Exists(dir) && Directory.GetDirectories(dir).Length == 0)
-            {
-                File.Delete(Path.Combine(UsbBus, idsName));
-                Directory.Delete(dir, true);
-            }
+            if (Directory.Exists(dir) && Directory.GetDirectories(dir).Length == 0) Directory.Delete(dir, true);
         }
 
         static readonly Regex ValueRx = new Regex("<value name=\"([^\"]*)\"\\s+type=\"string\">([^<]*)</value>");

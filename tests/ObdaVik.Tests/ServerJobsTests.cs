@@ -356,7 +356,7 @@ namespace BelneLix.Tests
 
         static void SettingsDir(string folder)
         {
-            typeof(Settings).GetField("DirOverride", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, folder);
+            Settings.DirOverride = folder;
         }
 
         Func<Dictionary<string, object>, ApiResult> Server(int status, string body)

@@ -143,7 +143,8 @@ namespace BelneLix
         {
             if (a.Count != b.Count) return false;
             for (int i = 0; i < a.Count; i++)
-                if (a[i].Port != b[i].Port || a[i].Vid != b[i].Vid || a[i].Pid != b[i].Pid || a[i].Name != b[i].Name)
+                if (a[i].Port != b[i].Port || a[i].Vid != b[i].Vid || a[i].Pid != b[i].Pid || a[i].Name != b[i].Name
+                    || a[i].BoardId != b[i].BoardId || a[i].Chip != b[i].Chip)
                     return false;
             return true;
         }

@@ -14,6 +14,8 @@ namespace BelneLix
     public static class CrashReporter
     {
         static int reporting;
+        // The window's settings, when it runs: its copy is the one saved.
+        internal static Settings Settings;
 
         public static void Install()
         {
@@ -49,7 +51,7 @@ namespace BelneLix
             try
             {
                 string path = Write(ex);
-                var settings = Settings.Load();
+                var settings = Settings ?? BelneLix.Settings.Load();
                 if (settings.SendCrashReports == null)
                 {
                     settings.SendCrashReports = MessageBox.Show(

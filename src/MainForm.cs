@@ -31,7 +31,7 @@ namespace BelneLix
         readonly Icon icon = DrawIcon();
         readonly bool startHidden;
         StudioForm studio;
-        bool quitting;
+        bool quitting, started;
         string lastFailure;
 
         // Home: server state, notice, maintenance, versions, updates.
@@ -95,6 +95,8 @@ namespace BelneLix
             StartPosition = FormStartPosition.CenterScreen;
 
             settings = Settings.Load();
+            // One copy of the settings, so the crash dialog's answer isn't saved over.
+            CrashReporter.Settings = settings;
             server = new ServerLink(settings);
             hub = new PhoneHub(settings, server);
             updater = new Updater(server);
@@ -121,8 +123,11 @@ namespace BelneLix
             updater.ReadyToRestart += () => OnUi(() => { if (updater.LaunchScript()) Quit(); });
             installer.Changed += () => OnUi(ShowHome);
 
+            // Load runs twice after a --tray start: SetVisibleCore raises it, then the first Show.
             Load += (s, e) =>
             {
+                if (started) return;
+                started = true;
                 lastFailure = Updater.TakeLastFailure();
                 server.Start();
                 hub.Start();
@@ -135,12 +140,12 @@ namespace BelneLix
         void BuildPages()
         {
             var home = new TabPage("Home");
-            status.SetBounds(16, 14, 760, 48);
-            notice.SetBounds(16, 70, 640, 60);
-            dismiss.SetBounds(670, 70, 110, 32);
-            updateText.SetBounds(16, 140, 640, 60);
-            updateNow.SetBounds(670, 140, 110, 32);
-            repair.SetBounds(670, 180, 110, 32);
+            status.SetBounds(16, 14, 760, 72);
+            notice.SetBounds(16, 94, 640, 60);
+            dismiss.SetBounds(670, 94, 110, 32);
+            updateText.SetBounds(16, 164, 640, 60);
+            updateNow.SetBounds(670, 164, 110, 32);
+            repair.SetBounds(670, 204, 110, 32);
             dismiss.Click += (s, e) => { var n = server.Admin.Notice; if (n != null) { settings.DismissedNotice = n.Id; settings.Save(); } ShowHome(); };
             updateNow.Click += (s, e) => updater.Start(server.Admin.Update);
             repair.Click += (s, e) => installer.Start(server.Admin.Installer);
@@ -228,6 +233,8 @@ namespace BelneLix
             crashReports.CheckedChanged += (s, e) => { settings.SendCrashReports = crashReports.Checked; settings.Save(); };
             set.Controls.AddRange(new Control[] { urlLabel, serverUrl, testServer, changeServer, serverTest, toolLabel, toolPaths, saveTools, plainSerial, crashReports });
 
+            // The crash dialog may have answered since the page was built.
+            tabs.SelectedIndexChanged += (s, e) => crashReports.Checked = settings.SendCrashReports == true;
             foreach (var page in new[] { home, phonesPage, ispPage, serialPage, set })
             {
                 page.BackColor = Back;
@@ -288,7 +295,7 @@ namespace BelneLix
             string name = admin.Brand.AppName;
             Text = name;
             string state = server.State == ServerState.Online ? "Online" + (server.DeviceName == null ? "" : " as " + server.DeviceName)
-                : server.State.ToString();
+                : server.State == ServerState.SignupsClosed ? "sign-ups are closed" : server.State.ToString();
             status.Text = name + " - " + state + (string.IsNullOrEmpty(server.Message) ? "" : "\r\n" + server.Message);
             if (admin.Maintenance) status.Text += "\r\nMaintenance: " + (admin.MaintenanceMessage ?? "the server is being worked on.");
             else if (admin.MaintenanceIn.HasValue) status.Text += "\r\nMaintenance starts in " + Math.Max(1, admin.MaintenanceIn.Value / 60) + " min.";
@@ -317,6 +324,8 @@ namespace BelneLix
 
             phonesPage.Enabled = admin.Allows(AdminState.Pairing);
             serialPage.Enabled = admin.Allows(AdminState.Terminal);
+            // A greyed page can't close its port, so it is let go here.
+            if (!serialPage.Enabled) hub.Serial.DropLocal(SerialBridge.Window);
             ispPage.Enabled = admin.Allows(AdminState.Programmers);
             if (!hub.PairingOpen) { qr.Image = null; pairLink.Text = ""; }
             pair.Enabled = server.Unlocked && admin.Allows(AdminState.Pairing);
@@ -407,7 +416,8 @@ namespace BelneLix
 
         void SendLine()
         {
-            hub.Serial.UiSend(serialPort.Text, Encoding.UTF8.GetBytes(serialLine.Text + "\n"));
+            string problem = hub.Serial.UiSend(serialPort.Text, Encoding.UTF8.GetBytes(serialLine.Text + "\n"));
+            if (problem != null) serialState.Text = problem;
             serialLine.Clear();
         }
 

@@ -28,7 +28,7 @@ namespace BelneLix
                 port.Dispose();
                 throw new UploadException(name + " is in use by another program. Close the Arduino IDE and serial monitors, then try again.");
             }
-            catch (Exception ex) when (ex is IOException || ex is ArgumentException || ex is InvalidOperationException)
+            catch (Exception ex)
             {
                 port.Dispose();
                 throw new UploadException("Can't open " + name + ": " + ex.Message);

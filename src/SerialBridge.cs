@@ -286,7 +286,7 @@ namespace BelneLix
     /// <summary>The pages on this machine, each holding the ports it has open.</summary>
     public void UiOpen(Dictionary<string, object> m) { LocalOpen(Window, m); }
     public void UiSet(Dictionary<string, object> m) { LocalSet(Window, m); }
-    public void UiSend(string port, byte[] data) { LocalSend(Window, port, data); }
+    public string UiSend(string port, byte[] data) { return LocalSend(Window, port, data); }
     public void UiClose(string port) { LocalClose(Window, port); }
 
     public void LocalOpen(string sink, Dictionary<string, object> m)

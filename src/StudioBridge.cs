@@ -192,7 +192,6 @@ namespace BelneLix
             serial.DropLocal("studio");
             WifiBoards.Clear();
             picked = null;
-            Release();
         }
 
         // ---- S2: the project folder ----
@@ -281,7 +280,7 @@ namespace BelneLix
                 "chip", r.Chip, "verified", r.Verified, "verification", r.Verification);
         }
 
-        // Hands the held port back, once, whether the upload ended or Studio closed.
+        // Hands the held port back once the upload has ended, even when Studio closed meanwhile.
         void Release()
         {
             lock (gate)
@@ -405,7 +404,11 @@ namespace BelneLix
                     }
                 }
             }
-            catch (Exception) when (closed) { throw new UploadException("Studio closed, so the download stopped."); }
+            catch (Exception)
+            {
+                if (closed) throw new UploadException("Studio closed, so the download stopped.");
+                throw;
+            }
             finally { download = null; }
         }
 

@@ -3,28 +3,24 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 
 namespace BelneLix
 {
-    // Boards Studio reaches over the local network by their address (an IPv4
-    // address on a private network, with an optional port). A board is driven
-    // only after the person trusted its host (ConfirmTrust), asked once per
-    // host until the page disconnects it or Studio closes; then the page's
-    // requests are passed to it over HTTP.
+    // Boards Studio reaches over the local network by their address (with an
+    // optional port). A board is driven only after the person trusted its host
+    // (ConfirmTrust), asked once per host until the page disconnects it or
+    // Studio closes; then the page's requests are passed to it over HTTP.
     public class WifiBoards
     {
         public Func<string, bool> ConfirmTrust;
 
-        static readonly Regex HostRx = new Regex(@"^(\d{1,3}\.\d{1,3}\.\d{1,3}\.\d{1,3})(:\d{1,5})?$");
         // The answer given for each host, yes or no, kept until it is disconnected.
         readonly Dictionary<string, bool> answers = new Dictionary<string, bool>();
 
         // Null once the page may drive the board at host; otherwise why not.
         public string Connect(string host)
         {
-            if (!OnLan(host)) return "\"" + host + "\" isn't the address of a board on your local network.";
             bool yes;
             lock (answers)
                 if (answers.TryGetValue(host, out yes)) return yes ? null : Refused(host);
@@ -93,17 +89,5 @@ namespace BelneLix
         }
 
         static string Refused(string host) { return "You didn't let Studio control the board at " + host + "."; }
-
-        // A private (10/8, 172.16/12, 192.168/16, 169.254/16) or loopback IPv4 address.
-        static bool OnLan(string host)
-        {
-            var m = HostRx.Match(host ?? "");
-            IPAddress ip;
-            Uri u;
-            if (!m.Success || !IPAddress.TryParse(m.Groups[1].Value, out ip) || !Uri.TryCreate("http://" + host + "/", UriKind.Absolute, out u)) return false;
-            var b = ip.GetAddressBytes();
-            return b[0] == 10 || b[0] == 127 || (b[0] == 172 && b[1] >= 16 && b[1] <= 31)
-                || (b[0] == 192 && b[1] == 168) || (b[0] == 169 && b[1] == 254);
-        }
     }
 }

@@ -20,7 +20,7 @@ namespace SelletecBoards
             switch (kind)
             {
                 case "uno": return new Uno("2341", "0043", "Arduino Uno");
-                case "nano": return new Uno("1A86", "7523", "USB-SERIAL CH340");
+                case "nano": return new Uno("1A86", "7523", "USB-SERIAL CH340", 57600);
                 case "isp": return new ArduinoIsp("2341", "0043", "Arduino Uno");
                 case "esp32": return new Esp32("1A86", "55D4", "USB-Enhanced-SERIAL CH9102", new byte[] { 0x24, 0x0A, 0xC4, 0x5E, (byte)(com >> 8), (byte)com });
                 case "bossa": return new SamBa("2341", "804D", "004D", "Arduino Zero");

@@ -28,8 +28,11 @@
 //   site.php       {action:"packs"} -> Studio's offline pack: the AVR bootloaders, zipped, served
 //                  from /packs/avr-bootloaders.zip with its size and sha256.
 //   crash.php      a crash report, kept as a file under <data>/crashes.
+//   shop-img.php   GET, no key: ?f=<32 hex>.<jpg|png|webp>[&s=m|s] -> that file from <data>/shop-img
+//                  (from its subfolder m or s when s is given) as it is; 404 when it isn't there.
 //   relay.php      {action, ...} - see Relay.cs for the desktop's and the phone's actions.
-// Builds and AI answers are counted per device: free use per day, then coins (402 with none), and
+// Builds and AI answers are counted per device: free use per day, then coins (402 with none; a
+// device starts with none and no setting gives any, as billing is not played here), and
 // session/week point meters (429 when full). With maintenance on, every call but health.php and
 // crash.php gets 503.
 //
@@ -38,7 +41,7 @@
 //   names], maintenance, maintenanceMessage, maintenanceIn, notice {id, text, level, platforms},
 //   brand {appName, supportEmail, supportPhone, website}, features {builds, ai, off},
 //   limits {freeBuilds, freeAi, sessionPoints, weekPoints, sessionHours, buildPoints, aiPoints,
-//   priceBuild, priceAi, coins}, models [...], defaultId, freeId, freePaused.
+//   priceBuild, priceAi}, models [...], defaultId, freeId, freePaused.
 // Issued keys, usage and sign-ins are kept in <data>/state.json, so a restart doesn't revoke anyone.
 using System;
 using System.Collections.Generic;
@@ -215,6 +218,7 @@ namespace SelletecStandIn
                 ctx.Response.OutputStream.Close();
                 return;
             }
+            if (c.Path == "shop-img.php") { ShopImage(ctx); return; }
             Reply r;
             try
             {
@@ -244,6 +248,23 @@ namespace SelletecStandIn
             catch (Exception) { }
             Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + c.Method + " " + c.Path +
                 (c.Body.ContainsKey("action") ? " " + c.Body["action"] : "") + " -> " + r.Status + " (" + watch.ElapsedMilliseconds + " ms)");
+        }
+
+        void ShopImage(HttpListenerContext ctx)
+        {
+            string f = ctx.Request.QueryString["f"] ?? "", size = ctx.Request.QueryString["s"];
+            var name = System.Text.RegularExpressions.Regex.Match(f, @"^[0-9a-f]{32}\.(jpg|png|webp)$");
+            string path = Path.Combine(dataDir, "shop-img", size == "m" || size == "s" ? size : "", f);
+            byte[] b = name.Success && File.Exists(path) ? File.ReadAllBytes(path) : null;
+            ctx.Response.StatusCode = b != null ? 200 : name.Success ? 404 : 400;
+            if (b != null)
+            {
+                ctx.Response.ContentType = "image/" + (name.Groups[1].Value == "jpg" ? "jpeg" : name.Groups[1].Value);
+                ctx.Response.ContentLength64 = b.Length;
+                ctx.Response.OutputStream.Write(b, 0, b.Length);
+            }
+            ctx.Response.OutputStream.Close();
+            Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " GET shop-img.php " + f + " -> " + ctx.Response.StatusCode);
         }
 
         // {"stream": true}: the reply as it is "written", one ndjson line a few words at a time
@@ -327,8 +348,7 @@ namespace SelletecStandIn
             var d = new Device
             {
                 Id = Token(6), Key = Token(32), Kind = Str(c.Body, "kind") ?? "desktop", Name = Str(c.Body, "name") ?? "unnamed",
-                Platform = Str(c.Body, "platform"), AppVersion = Str(c.Body, "appVersion"), Registered = Now(), Seen = Now(),
-                Coins = Int(Limits(cfg), "coins", 0)
+                Platform = Str(c.Body, "platform"), AppVersion = Str(c.Body, "appVersion"), Registered = Now(), Seen = Now()
             };
             lock (gate) { state.Devices.Add(d); Save(); }
             Console.WriteLine("registered " + d.Kind + " \"" + d.Name + "\" as " + d.Id);

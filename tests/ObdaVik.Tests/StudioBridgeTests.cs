@@ -273,7 +273,8 @@ namespace BelneLix.Tests
             Assert.Equal(false, Ask("{\"type\":\"wifiConnect\",\"id\":5,\"host\":\"example.com\"}", "wifiConnect")["ok"]);
             Ask("{\"type\":\"wifiDisconnect\",\"id\":6,\"host\":\"" + host + "\"}", "wifiDisconnect");
             Assert.Equal(403, Ask("{\"type\":\"wifi\",\"id\":7,\"host\":\"" + host + "\",\"path\":\"/state\"}", "wifi")["status"]);
-            Assert.Equal(1, asked);
+            // The person was asked about example.com too, and said no.
+            Assert.Equal(2, asked);
         }
 
         // A pack of one zip holding bossac.exe, served on 127.0.0.1; sha null = the right one.
@@ -332,12 +333,13 @@ namespace BelneLix.Tests
             Assert.True(flashing.Wait(10000));
 
             bridge.Closed();
-            Assert.Equal(new[] { "True COM7", "False COM7" }, working);
+            // The port stays held until the upload itself ends.
+            Assert.Equal(new[] { "True COM7" }, working);
             Assert.False(serial.IsWatchedBy("studio", "COM7"));
             Assert.Equal(true, Wait("signIn")["cancelled"]);
             finish.Set();
             Wait("upload");
-            Assert.Equal(2, working.Count);
+            Assert.Equal(new[] { "True COM7", "False COM7" }, working);
         }
 
         class FakeLink : ISerialLink

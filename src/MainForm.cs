@@ -133,6 +133,9 @@ namespace BelneLix
                 hub.Start();
                 StudioPipe.Listen(OnPipe);
                 ShowAll();
+                // Only the ports' own changes redraw the serial line after this, so a
+                // trouble shown there isn't wiped by the next check-in.
+                ShowSerial();
                 if (studio) OpenStudio();
             };
         }
@@ -286,7 +289,6 @@ namespace BelneLix
             ShowPhones();
             ShowPorts();
             ShowIsp();
-            ShowSerial();
         }
 
         void ShowHome()

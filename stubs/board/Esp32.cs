@@ -24,9 +24,10 @@ namespace SelletecBoards
         const int Sector = 4096;
 
         public readonly byte[] Flash = new byte[4 << 20];
-        readonly Dictionary<uint, uint> regs = new Dictionary<uint, uint>();
+        protected readonly Dictionary<uint, uint> regs = new Dictionary<uint, uint>();
         readonly MemoryStream frame = new MemoryStream();
-        bool inFrame, escaped, attached, running;
+        bool inFrame, escaped, running;
+        protected bool attached;
         int loaderBaud, flashSize = 4 << 20;
         uint writeAt, blockSize, blocks, nextSeq;
 

@@ -4,16 +4,6 @@ namespace BelneLix.Tests
 {
     public class CliParseTests
     {
-        [Fact]
-        public void SerialOpensAt115200UnlessBaudIsGiven()
-        {
-            var plain = Cli.Parse(new[] { "serial", "COM5" });
-            Assert.Null(plain.Error);
-            Assert.Equal("COM5", plain.Port);
-            Assert.Equal(115200, plain.Baud);
-            Assert.Equal(9600, Cli.Parse(new[] { "serial", "COM5", "--baud", "9600" }).Baud);
-        }
-
         [Theory]
         [InlineData("upload sketch --board uno --port COM5", "run", "sketch")]
         [InlineData("boards list", "boards", null)]

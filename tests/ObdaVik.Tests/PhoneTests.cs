@@ -381,41 +381,19 @@ namespace BelneLix.Tests
 
         // ---- ports: a link played by the test ----
 
-        sealed class FakeLink : ISerialLink, IDisposable
-        {
-            public readonly BlockingCollection<byte[]> ToRead = new BlockingCollection<byte[]>();
-            public readonly List<string> Written = new List<string>();
-            public int Baud;
-            public volatile bool Disposed;
-            public void SetBaudRate(int baud) { Baud = baud; }
-            public void SetDtrRts(bool dtr, bool rts) { }
-            public void Write(byte[] data) { lock (Written) Written.Add(Encoding.UTF8.GetString(data)); }
-            public int Read(byte[] buffer, int timeoutMs)
-            {
-                if (Disposed) throw new IOException("closed");
-                byte[] b;
-                if (!ToRead.TryTake(out b, timeoutMs)) return 0;
-                Array.Copy(b, buffer, b.Length);
-                return b.Length;
-            }
-            public void Drain() { }
-            public void Sleep(int ms) { }
-            public void Dispose() { Disposed = true; }
-        }
-
         static readonly byte[] Key = Enumerable.Range(1, 32).Select(i => (byte)i).ToArray();
 
         sealed class Bridge
         {
             public readonly BlockingCollection<Dictionary<string, object>> Phone = new BlockingCollection<Dictionary<string, object>>();
             public readonly BlockingCollection<string> Window = new BlockingCollection<string>();
-            public readonly List<FakeLink> Links = new List<FakeLink>();
+            public readonly List<ScriptLink> Links = new List<ScriptLink>();
             public readonly SerialBridge B;
 
             public Bridge()
             {
                 B = new SerialBridge((p, m) => Phone.Add(m), () => Uno("COM5"), p => false, null);
-                B.OpenLink = (port, baud) => { var l = new FakeLink(); Links.Add(l); return l; };
+                B.OpenLink = (port, baud) => { var l = new ScriptLink(); Links.Add(l); return l; };
                 B.SharedKey = id => id == "p1" ? Key : null;
                 B.UiData += (port, data) => Window.Add(Encoding.UTF8.GetString(data));
             }
@@ -439,7 +417,7 @@ namespace BelneLix.Tests
             br.B.UiOpen(Port("baud", 115200));
             var link = Assert.Single(br.Links);
 
-            link.ToRead.Add(Encoding.UTF8.GetBytes("hello"));
+            link.Send(Encoding.UTF8.GetBytes("hello"));
             var data = br.Next();
             Assert.Null(S(data, "data"));
             Assert.Equal("hello", Encoding.UTF8.GetString(SerialCrypto.Open(Convert.FromBase64String(S(data, "edata")), Key)));
@@ -491,7 +469,7 @@ namespace BelneLix.Tests
                 if (action == "boards" || action == "serial_close") return new ApiResult { Status = 200, Body = "{}" };
                 return answers.Dequeue();
             };
-            var link = new FakeLink();
+            var link = new ScriptLink();
             var wan = new WanSerial(api, () => true, () => Uno("COM5"), p => false, id => null, (a, b, c, d, e) => { });
             wan.OpenLink = (port, baud) => link;
             wan.IoEvery = TimeSpan.Zero;
@@ -505,7 +483,7 @@ namespace BelneLix.Tests
             Assert.Equal(9600, link.Baud);
             Assert.Equal(new[] { "hi\n" }, link.Written);
 
-            link.ToRead.Add(Encoding.UTF8.GetBytes("from the board"));
+            link.Send(Encoding.UTF8.GetBytes("from the board"));
             Thread.Sleep(500);
             answers.Enqueue(new ApiResult { Status = 502, Body = "" });
             wan.Step();

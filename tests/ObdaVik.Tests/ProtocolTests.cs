@@ -10,34 +10,47 @@ using Xunit;
 
 namespace BelneLix.Tests
 {
-    // A device that answers each write with what the test says (nothing for null).
-    public class ScriptLink : ISerialLink
+    // A device played by the test: it answers each write with what the test says (nothing for
+    // null) and sends what the test hands it (Send); it keeps each write as text, the baud set and
+    // whether the port was closed.
+    public class ScriptLink : ISerialLink, IDisposable
     {
         readonly Func<byte[], byte[]> answer;
         readonly Queue<byte> pending = new Queue<byte>();
-        public int Writes;
+        public readonly List<string> Written = new List<string>();
+        public int Baud;
+        public volatile bool Disposed;
 
-        public ScriptLink(Func<byte[], byte[]> answer) { this.answer = answer; }
+        public ScriptLink(Func<byte[], byte[]> answer = null) { this.answer = answer ?? (w => null); }
+
+        public void Send(byte[] data)
+        {
+            lock (pending) { foreach (var b in data) pending.Enqueue(b); Monitor.PulseAll(pending); }
+        }
 
         public void Write(byte[] data)
         {
-            Writes++;
+            lock (Written) Written.Add(Encoding.UTF8.GetString(data));
             var a = answer(data);
-            if (a != null) foreach (var b in a) pending.Enqueue(b);
+            if (a != null) Send(a);
         }
 
         public int Read(byte[] buffer, int timeoutMs)
         {
-            if (pending.Count == 0) { Thread.Sleep(Math.Min(timeoutMs, 5)); return 0; }
-            int n = 0;
-            while (n < buffer.Length && pending.Count > 0) buffer[n++] = pending.Dequeue();
-            return n;
+            lock (pending)
+            {
+                if (pending.Count == 0) Monitor.Wait(pending, timeoutMs);
+                int n = 0;
+                while (n < buffer.Length && pending.Count > 0) buffer[n++] = pending.Dequeue();
+                return n;
+            }
         }
 
-        public void SetBaudRate(int baud) { }
+        public void SetBaudRate(int baud) { Baud = baud; }
         public void SetDtrRts(bool dtr, bool rts) { }
-        public void Drain() { pending.Clear(); }
+        public void Drain() { lock (pending) pending.Clear(); }
         public void Sleep(int ms) { }
+        public void Dispose() { Disposed = true; }
     }
 
     [Collection("device jobs")]
@@ -171,25 +184,25 @@ namespace BelneLix.Tests
         [Fact]
         public void StkIspWritesOnlyAFuseSetOnItsChipsList()
         {
-            var link = new ScriptLink(w => null);
+            var link = new ScriptLink();
             var chip = IspChips.BySignature("1e950f");
             string hex = DeviceJobsTests.Hex(512, 0x7E00);
             // the 328P's fuses, but with the lock left open
             var fuses = new IspFuses(0xFF, 0xDE, 0xFD, 0x3F, 0x3F);
             Assert.Contains("aren't on this app's list for the ATmega328P",
                 Refusal(() => new StkIsp(link).Burn(chip, hex, Sha(hex), 0x7E00, 0x8000, fuses, null)));
-            Assert.Equal(0, link.Writes);
+            Assert.Empty(link.Written);
         }
 
         [Fact]
         public void StkIspRefusesABootloaderThatDoesntMatchItsChecksum()
         {
-            var link = new ScriptLink(w => null);
+            var link = new ScriptLink();
             var chip = IspChips.BySignature("1E950F");
             string hex = DeviceJobsTests.Hex(512, 0x7E00);
             Assert.Contains("doesn't match its checksum",
                 Refusal(() => new StkIsp(link).Burn(chip, hex, Sha(hex + "\n"), 0x7E00, 0x8000, chip.AllowedFuses[0], null)));
-            Assert.Equal(0, link.Writes);
+            Assert.Empty(link.Written);
         }
 
         // -- UF2 --------------------------------------------------------------------------------

@@ -282,36 +282,23 @@ namespace BelneLix.Tests
             }
         }
 
-        [Fact]
-        public void ThreeMissedChecksTakeItOffline()
+        // Three missed checks take it offline; a 503 at once, with the server's message.
+        [Theory]
+        [InlineData(500, "{}", 3, "(500)")]
+        [InlineData(503, "{\"ok\":false,\"error\":\"Maintenance until 22:00.\"}", 1, "Maintenance until 22:00.")]
+        public void MissedChecksTakeItOffline(int status, string body, int misses, string message)
         {
             bool down = false;
-            using (var server = new FakeServer((path, key) => down && path == "session.php" ? Reply(500, "{}") : Online(path, key)))
+            using (var server = new FakeServer((path, key) => down && path == "session.php" ? Reply(status, body) : Online(path, key)))
             {
                 var link = Link(server, "key-1");
                 Assert.True(link.CheckInNow());
                 down = true;
-                link.CheckInNow();
-                link.CheckInNow();
+                for (int i = 1; i < misses; i++) link.CheckInNow();
                 Assert.Equal(ServerState.Online, link.State);
-                link.CheckInNow();
-                Assert.Equal(ServerState.Offline, link.State);
-                Assert.Contains("(500)", link.Message);
-            }
-        }
-
-        [Fact]
-        public void A503GoesOfflineAtOnce()
-        {
-            bool down = false;
-            using (var server = new FakeServer((path, key) => down && path == "session.php" ? Reply(503, "{\"ok\":false,\"error\":\"Maintenance until 22:00.\"}") : Online(path, key)))
-            {
-                var link = Link(server, "key-1");
-                Assert.True(link.CheckInNow());
-                down = true;
                 Assert.False(link.CheckInNow());
                 Assert.Equal(ServerState.Offline, link.State);
-                Assert.Equal("Maintenance until 22:00.", link.Message);
+                Assert.Contains(message, link.Message);
             }
         }
 

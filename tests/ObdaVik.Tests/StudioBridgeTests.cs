@@ -24,7 +24,7 @@ namespace BelneLix.Tests
         readonly List<PcBoard> plugged = new List<PcBoard> {
             new PcBoard { Port = "COM7", Name = "Arduino Uno", Chip = "ATmega328P", Vid = "2341", Pid = "0043", Kind = "serial", BoardId = "uno" } };
         readonly List<string> working = new List<string>();
-        readonly FakeLink link = new FakeLink();
+        readonly ScriptLink link = new ScriptLink();
         readonly string dir = Path.Combine(Path.GetTempPath(), "studio-test-" + Guid.NewGuid().ToString("N"));
         readonly SerialBridge serial;
         readonly StudioBridge bridge;
@@ -187,11 +187,11 @@ namespace BelneLix.Tests
             Ask("{\"type\":\"serialOpen\",\"port\":\"COM7\"}", "serialState");
             Assert.False(serial.IsWatched("COM7"));   // not before the board is chosen
             Ask("{\"type\":\"pickPort\",\"id\":1}", "pickPort");
-            link.Incoming.Add(Encoding.ASCII.GetBytes("hello"));
+            link.Send(Encoding.ASCII.GetBytes("hello"));
             Assert.Equal(true, Ask("{\"type\":\"serialOpen\",\"port\":\"COM7\",\"baud\":9600}", "serialState")["open"]);
             Assert.Equal("aGVsbG8=", Wait("serialData")["data"]);
             bridge.Handle("{\"type\":\"serialSend\",\"port\":\"COM7\",\"data\":\"aGk=\"}");
-            Assert.Equal("hi", Encoding.ASCII.GetString(link.Written.ToArray()));
+            Assert.Equal(new[] { "hi" }, link.Written);
             Assert.Equal(false, Ask("{\"type\":\"serialClose\",\"port\":\"COM7\"}", "serialState")["open"]);
         }
 
@@ -340,24 +340,6 @@ namespace BelneLix.Tests
             finish.Set();
             Wait("upload");
             Assert.Equal(new[] { "True COM7", "False COM7" }, working);
-        }
-
-        class FakeLink : ISerialLink
-        {
-            public readonly BlockingCollection<byte[]> Incoming = new BlockingCollection<byte[]>();
-            public readonly BlockingCollection<byte> Written = new BlockingCollection<byte>();
-            public void SetBaudRate(int baud) { }
-            public void SetDtrRts(bool dtr, bool rts) { }
-            public void Write(byte[] data) { foreach (var b in data) Written.Add(b); }
-            public int Read(byte[] buffer, int timeoutMs)
-            {
-                byte[] d;
-                if (!Incoming.TryTake(out d, timeoutMs)) return 0;
-                Array.Copy(d, buffer, d.Length);
-                return d.Length;
-            }
-            public void Drain() { }
-            public void Sleep(int ms) { }
         }
     }
 }

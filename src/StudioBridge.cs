@@ -44,9 +44,6 @@ namespace BelneLix
         public Action<string> OpenInBrowser;
         public Func<string, string, BinaryResult> FetchStoreImage;
         public readonly WifiBoards WifiBoards = new WifiBoards();
-        // An upload goes the CLI's way: FlashAdapters picks the adapter for the board.
-        public Func<BoardSpec, string, byte[], Action<FlashProgress>, OperationResult> Flash =
-            (board, port, firmware, progress) => PortFlasher.RunResult(board, port, firmware, progress, null);
         // Offline build packs are unpacked here, one folder each: where IspBurner's
         // BossacExe, DfuUtilExe and StLinkExe look for their tools.
         public string Toolchains = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "selletec", "toolchains");
@@ -264,15 +261,16 @@ namespace BelneLix
             OperationResult r;
             try
             {
+                // An upload goes the CLI's way: FlashAdapters picks the adapter for the board.
                 // Progress goes out when the stage or the whole percent changes.
                 var last = "";
-                r = Flash(board, port, firmware, pr =>
+                r = PortFlasher.RunResult(board, port, firmware, pr =>
                 {
                     int pct = pr.Total > 1 ? (int)(100L * pr.Done / pr.Total) : 0;
                     if (pr.Stage + pct.ToString() == last) return;
                     last = pr.Stage + pct.ToString();
                     Post("progress", id, "stage", pr.Stage.ToString(), "percent", pct);
-                });
+                }, null);
             }
             finally { Release(); }
             // Answered once the port is free again, so the page may reopen its monitor at once.

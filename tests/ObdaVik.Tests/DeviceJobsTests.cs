@@ -363,7 +363,7 @@ namespace BelneLix.Tests
 
         // A board on a pseudo-terminal, recorded as COMn in the registry and linked as ./COMn, the
         // way stubs/board runs it.
-        class PtyPort : IDisposable
+        internal class PtyPort : IDisposable
         {
             readonly Pty pty = new Pty();
             readonly Board board;

@@ -321,7 +321,7 @@ namespace BelneLix.Tests
             "{\"id\":\"openai:gpt-4.1-mini\",\"name\":\"GPT-4.1 mini\",\"free\":true},{\"name\":\"no id\"}]}";
 
         // A server that registers, checks in and answers health; anything else is 404.
-        static KeyValuePair<int, string> Online(string path, string key)
+        internal static KeyValuePair<int, string> Online(string path, string key)
         {
             switch (path)
             {
@@ -332,7 +332,7 @@ namespace BelneLix.Tests
             }
         }
 
-        static KeyValuePair<int, string> Reply(int status, string body) { return new KeyValuePair<int, string>(status, body); }
+        internal static KeyValuePair<int, string> Reply(int status, string body) { return new KeyValuePair<int, string>(status, body); }
 
         ServerLink Link(FakeServer server, string key)
         {
@@ -399,8 +399,8 @@ namespace BelneLix.Tests
         }
 
         // The Selletec server, as far as a test needs it: each request answered by a function of
-        // its file name and key.
-        sealed class FakeServer : IDisposable
+        // its file name and key. An answer of several lines is streamed, as ndjson.
+        internal sealed class FakeServer : IDisposable
         {
             readonly HttpListener listener = new HttpListener();
             readonly Func<string, string, KeyValuePair<int, string>> answer;
@@ -431,7 +431,7 @@ namespace BelneLix.Tests
                     var r = answer(path, c.Request.Headers["X-Bridge-Key"]);
                     byte[] b = Encoding.UTF8.GetBytes(r.Value);
                     c.Response.StatusCode = r.Key;
-                    c.Response.ContentType = "application/json";
+                    c.Response.ContentType = r.Value.Contains("\n") ? "application/x-ndjson" : "application/json";
                     c.Response.ContentLength64 = b.Length;
                     c.Response.OutputStream.Write(b, 0, b.Length);
                     c.Response.Close();

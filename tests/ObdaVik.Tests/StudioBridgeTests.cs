@@ -10,6 +10,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
+using SelletecBoards;
 using Xunit;
 
 namespace BelneLix.Tests
@@ -19,7 +20,7 @@ namespace BelneLix.Tests
     public class StudioBridgeTests : IDisposable
     {
         const string Hex = ":0400000001020304F2\n:00000001FF\n";
-        readonly BlockingCollection<Dictionary<string, object>> posts = new BlockingCollection<Dictionary<string, object>>();
+        readonly Posts posts = new Posts();
         readonly List<Dictionary<string, object>> seen = new List<Dictionary<string, object>>();
         readonly List<PcBoard> plugged = new List<PcBoard> {
             new PcBoard { Port = "COM7", Name = "Arduino Uno", Chip = "ATmega328P", Vid = "2341", Pid = "0043", Kind = "serial", BoardId = "uno" } };
@@ -49,6 +50,13 @@ namespace BelneLix.Tests
             bridge.Closed();
             foreach (var l in listeners) l.Close();
             try { Directory.Delete(dir, true); } catch (Exception) { }
+        }
+
+        // What the bridge posts; OnPost sees each message on the bridge's own thread first.
+        class Posts : BlockingCollection<Dictionary<string, object>>
+        {
+            public Action<Dictionary<string, object>> OnPost;
+            public new void Add(Dictionary<string, object> m) { var h = OnPost; if (h != null) h(m); base.Add(m); }
         }
 
         // The next message of that type; everything taken on the way is kept in seen.
@@ -135,11 +143,30 @@ namespace BelneLix.Tests
         [Fact]
         public void CallAnswersAndStreamPostsEachLineFirst()
         {
-            bridge.Call = (method, path, fields) => new ApiResult { Status = 200, Body = method + " " + path + " " + fields["board"] };
-            bridge.Stream = (path, fields, line) => { line("{\"t\":1}"); line("{\"t\":2}"); return new ApiResult { Status = 200, Body = "done" }; };
-            Assert.Equal("POST compile.php uno", Ask("{\"type\":\"call\",\"id\":1,\"method\":\"POST\",\"path\":\"compile.php\",\"fields\":{\"board\":\"uno\"}}", "call")["body"]);
-            Assert.Equal("done", Ask("{\"type\":\"stream\",\"id\":2,\"path\":\"ai.php\",\"fields\":{}}", "stream")["body"]);
-            Assert.Equal(new object[] { "{\"t\":1}", "{\"t\":2}" }, seen.Where(m => (string)m["type"] == "line").Select(m => m["line"]).ToArray());
+            const string Built = "{\"ok\":true,\"hex\":\"x\"}", Streamed = "{\"t\":1}\n{\"t\":2}\n";
+            using (var server = new ServerJobsTests.FakeServer((path, key) =>
+                key == "key-1" && path == "compile.php" ? ServerJobsTests.Reply(200, Built)
+                : key == "key-1" && path == "ai.php" ? ServerJobsTests.Reply(200, Streamed)
+                : ServerJobsTests.Online(path, key)))
+            {
+                // The app's ServerLink, checked in, wired as StudioForm wires it. Its Settings are
+                // its own, not a file: other tests move Settings.DirOverride meanwhile.
+                var link = new ServerLink(new Settings { ServerUrl = server.Url, Key = "key-1" });
+                Assert.True(link.CheckInNow());
+                bridge.Call = (method, file, fields) => method == "GET" ? link.AppGet(file, 30000) : link.AppPost(file, fields, 600000);
+                bridge.Stream = link.AppStream;
+                Assert.Equal(Built, Ask("{\"type\":\"call\",\"id\":1,\"method\":\"POST\",\"path\":\"compile.php\",\"fields\":{\"board\":\"uno\"}}", "call")["body"]);
+                Assert.Equal(Streamed, Ask("{\"type\":\"stream\",\"id\":2,\"path\":\"ai.php\",\"fields\":{}}", "stream")["body"]);
+                Assert.Equal(new object[] { "{\"t\":1}", "{\"t\":2}" }, seen.Where(m => (string)m["type"] == "line").Select(m => m["line"]).ToArray());
+            }
+        }
+
+        // The Uno of stubs/board on a pseudo-terminal named COM243, as the board plugged in.
+        DeviceJobsTests.PtyPort Plug(Uno uno)
+        {
+            var pty = new DeviceJobsTests.PtyPort(uno, 243);
+            plugged[0].Port = uno.Port;
+            return pty;
         }
 
         string Upload(int id)
@@ -150,34 +177,30 @@ namespace BelneLix.Tests
         [Fact]
         public void UploadHoldsThePortAndPostsProgressAndResult()
         {
-            string port = null;
-            bridge.Flash = (board, p, firmware, progress) =>
+            var uno = new Uno("2341", "0043", "Arduino Uno");
+            string[] atProgress = null;
+            posts.OnPost = m => { if ((string)m["type"] == "progress") lock (working) atProgress = atProgress ?? working.ToArray(); };
+            using (Plug(uno))
             {
-                port = p;
-                lock (working) Assert.Equal(new[] { "True COM7" }, working);
-                progress(new FlashProgress(FlashStage.Writing, 50, 100));
-                return OperationResult.Done("ATmega328P", "read-back");
-            };
-            Assert.Equal(true, Ask("{\"type\":\"pickPort\",\"id\":1}", "pickPort")["ok"]);
-            var done = Ask(Upload(2), "upload");
-            Assert.Equal(true, done["ok"]);
-            Assert.Equal(true, done["verified"]);
-            Assert.Equal("COM7", port);
-            Assert.Contains(seen, m => (string)m["type"] == "progress" && (int)m["percent"] == 50);
-            Assert.Equal(new[] { "True COM7", "False COM7" }, working);
+                Assert.Equal(true, Ask("{\"type\":\"pickPort\",\"id\":1}", "pickPort")["ok"]);
+                var done = Ask(Upload(2), "upload");
+                Assert.Equal(true, done["ok"]);
+                Assert.Equal(true, done["verified"]);
+            }
+            Assert.Equal(new[] { "True COM243" }, atProgress);
+            Assert.Contains(seen, m => (string)m["type"] == "progress" && (string)m["stage"] == "Writing");
+            Assert.Equal(new[] { "True COM243", "False COM243" }, working);
+            Assert.Equal(new byte[] { 1, 2, 3, 4, 0xFF }, uno.Flash.Take(5).ToArray());
         }
 
         [Fact]
         public void TakenPortIsRefused()
         {
-            bool flashed = false;
             bridge.PortInUse = p => p == "COM7";
-            bridge.Flash = (b, p, f, pr) => { flashed = true; return OperationResult.Done(null, null); };
             Ask("{\"type\":\"pickPort\",\"id\":1}", "pickPort");
             var r = Ask(Upload(2), "upload");
             Assert.Equal(false, r["ok"]);
             Assert.Contains("busy", (string)r["message"]);
-            Assert.False(flashed);
             Assert.Empty(working);
         }
 
@@ -325,21 +348,25 @@ namespace BelneLix.Tests
             GoogleLogin.OpenBrowser = url => { };
             var flashing = new ManualResetEventSlim();
             var finish = new ManualResetEventSlim();
-            bridge.Flash = (b, p, f, pr) => { flashing.Set(); finish.Wait(10000); return OperationResult.Done(null, null); };
-            Ask("{\"type\":\"pickPort\",\"id\":1}", "pickPort");
-            Ask("{\"type\":\"serialOpen\",\"port\":\"COM7\"}", "serialState");
-            Ask("{\"type\":\"signIn\",\"id\":2,\"clientId\":\"123-abc.apps.googleusercontent.com\"}", "signInLink");
-            bridge.Handle(Upload(3));
-            Assert.True(flashing.Wait(10000));
+            // The upload is held at its first progress, the Uno's port open.
+            posts.OnPost = m => { if ((string)m["type"] == "progress" && !flashing.IsSet) { flashing.Set(); finish.Wait(10000); } };
+            using (Plug(new Uno("2341", "0043", "Arduino Uno")))
+            {
+                Ask("{\"type\":\"pickPort\",\"id\":1}", "pickPort");
+                Ask("{\"type\":\"serialOpen\",\"port\":\"COM243\"}", "serialState");
+                Ask("{\"type\":\"signIn\",\"id\":2,\"clientId\":\"123-abc.apps.googleusercontent.com\"}", "signInLink");
+                bridge.Handle(Upload(3));
+                Assert.True(flashing.Wait(10000));
 
-            bridge.Closed();
-            // The port stays held until the upload itself ends.
-            Assert.Equal(new[] { "True COM7" }, working);
-            Assert.False(serial.IsWatchedBy("studio", "COM7"));
-            Assert.Equal(true, Wait("signIn")["cancelled"]);
-            finish.Set();
-            Wait("upload");
-            Assert.Equal(new[] { "True COM7", "False COM7" }, working);
+                bridge.Closed();
+                // The port stays held until the upload itself ends.
+                Assert.Equal(new[] { "True COM243" }, working);
+                Assert.False(serial.IsWatchedBy("studio", "COM243"));
+                Assert.Equal(true, Wait("signIn")["cancelled"]);
+                finish.Set();
+                Wait("upload");
+            }
+            Assert.Equal(new[] { "True COM243", "False COM243" }, working);
         }
 
         class FakeLink : ISerialLink

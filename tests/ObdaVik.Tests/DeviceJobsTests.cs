@@ -106,6 +106,7 @@ namespace BelneLix.Tests
         readonly Func<List<PcBoard>> query = Cli.QueryBoards;
         readonly Func<string, int, ISerialLink> opener = Cli.SerialOpener;
         readonly Func<BoardSpec, string, byte[], Action<FlashProgress>, OperationResult> runner = Cli.FlashRunner;
+        readonly Func<Dictionary<string, object>, ApiResult> compile = Cli.CompileCaller;
         readonly string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         readonly string temp = Path.Combine(Path.GetTempPath(), "devjobs-" + Guid.NewGuid().ToString("N"));
 
@@ -121,6 +122,7 @@ namespace BelneLix.Tests
             Cli.QueryBoards = query;
             Cli.SerialOpener = opener;
             Cli.FlashRunner = runner;
+            Cli.CompileCaller = compile;
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
             try { Directory.Delete(temp, true); } catch (IOException) { }
         }
@@ -157,6 +159,19 @@ namespace BelneLix.Tests
         }
 
         [Fact]
+        public void HelpAndVersionNameTheApp()
+        {
+            string help, version, json;
+            Assert.Equal(0, Console2.Run(null, out help, "--help"));
+            Assert.StartsWith("Selletec 1.0.10 - flash microcontrollers", help);
+            Assert.Equal(0, Console2.Run(null, out version, "--version"));
+            Assert.Equal("Selletec 1.0.10", version.Trim());
+            Assert.Equal(0, Console2.Run(null, out json, "--version", "--format", "json"));
+            var doc = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
+            Assert.Equal("1.0.10", ((Dictionary<string, object>)doc["data"])["version"]);
+        }
+
+        [Fact]
         public void ListShowsEachBoardWithTheIdItsUsbIdsName()
         {
             Cli.QueryBoards = () => new List<PcBoard> { UsbBoard("COM7", "2341", "0043", "uno", "Arduino Uno") };
@@ -166,6 +181,18 @@ namespace BelneLix.Tests
             var row = (Dictionary<string, object>)((System.Collections.ArrayList)((Dictionary<string, object>)doc["data"])["boards"])[0];
             Assert.Equal("COM7", row["port"]);
             Assert.Equal("uno", row["boardId"]);
+        }
+
+        // drivers reads WMI itself, not through Cli.DriverChecker; Mono has no WMI, so this is the
+        // path it takes here: the failure is said and the listing never printed.
+        [Fact]
+        public void DriversSaysWhenTheDeviceListCantBeRead()
+        {
+            Cli.QueryBoards = () => new List<PcBoard> { UsbBoard("COM7", "2341", "0043", "uno", "Arduino Uno") };
+            string text;
+            Assert.Equal(1, Console2.Run(null, out text, "drivers"));
+            Assert.StartsWith("Can't read the device list: ", text);
+            Assert.DoesNotContain("COM7", text);
         }
 
         [Fact]
@@ -215,6 +242,27 @@ namespace BelneLix.Tests
             Assert.Contains("Done - uploaded and verified, chip 1E950F.", text);
             Assert.Equal(299 & 0xFF, uno.Flash[299]);
             Assert.False(uno.InBootloader);   // left programming mode: the sketch runs
+        }
+
+        [Fact]
+        public void RunBuildsOnTheServerThenWritesAndVerifiesTheUno()
+        {
+            var uno = NewUno();
+            Plug(uno, UsbBoard("COM7", "2341", "0043", "uno", "Arduino Uno"));
+            byte[] firmware = Encoding.ASCII.GetBytes(Hex(300));
+            Dictionary<string, object> sent = null;
+            Cli.CompileCaller = fields =>
+            {
+                sent = fields;
+                return new ApiResult { Status = 200, Body = new JavaScriptSerializer().Serialize(
+                    new { ok = true, success = true, format = "hex", binary = Convert.ToBase64String(firmware), seconds = 2 }) };
+            };
+            string text;
+            Assert.Equal(0, Console2.Run(null, out text, "run", File("blink.ino", "void setup(){}"), "--board", "uno", "--port", "COM7", "--yes"));
+            Assert.Equal("void setup(){}", ((Dictionary<string, string>)sent["files"])["sketch.ino"]);
+            Assert.Contains("Built " + firmware.Length + " bytes of hex for Arduino Uno", text);
+            Assert.Contains("Done - uploaded and verified, chip 1E950F.", text);
+            Assert.Equal(299 & 0xFF, uno.Flash[299]);
         }
 
         // Every refusal comes before the board is written; the JSON error says which.

@@ -73,6 +73,32 @@ namespace BelneLix.Tests
             }
         }
 
+        // The server's list reaches "boards" as the program gets it: a check-in fetches boards.php
+        // into the cache file the command line reads.
+        [Fact]
+        public void BoardsListsTheServersCatalogueWithEachAdapter()
+        {
+            string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
+            try
+            {
+                using (var server = new FakeServer((path, key) => path == "boards.php" ? Reply(200, "{\"ok\":true,\"boards\":[" +
+                    "{\"id\":\"arduino:avr:yun\",\"name\":\"Arduino Yun\",\"protocol\":\"avr109\",\"uploadBaud\":57600,\"usb\":[{\"vid\":\"2341\",\"pid\":\"8041\"}]}," +
+                    "{\"id\":\"arduino:avr:gemma\",\"name\":\"Arduino Gemma\",\"protocol\":\"usbtiny\"}]}") : Online(path, key)))
+                    Assert.True(Link(server, "key-1").CheckInNow());
+                // A command line started later has only this file to go by.
+                Assert.True(File.Exists(Path.Combine(dir, "data", "Selletec", "boards.json")));
+                string text;
+                Assert.Equal(0, Console2.Run(null, out text, "boards", "--format", "json"));
+                var boards = ((System.Collections.IList)((Dictionary<string, object>)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(text)["data"])["boards"])
+                    .Cast<Dictionary<string, object>>().ToDictionary(b => (string)b["id"], b => b["source"] + " " + (((Dictionary<string, object>)b["flash"])["adapter"] ?? "none"));
+                Assert.Equal("built-in serial-flash", boards["uno"]);
+                Assert.Equal("catalog serial-flash", boards["arduino:avr:yun"]);
+                Assert.Equal("catalog none", boards["arduino:avr:gemma"]);
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome); }
+        }
+
         [Fact]
         public void BuildSendsTheFolderAndSavesTheFirmware()
         {

@@ -21,3 +21,14 @@ export LD_PRELOAD="$SELLETEC_HOST/libmodemlines.so${LD_PRELOAD:+:$LD_PRELOAD}"
 export MONO_REGISTRY_PATH="${MONO_REGISTRY_PATH:-$SELLETEC_STUBS/host/out/registry}"
 export MONO_IOMAP=all
 mkdir -p "$MONO_REGISTRY_PATH"
+# The window tests make a MainForm, which needs an X display: without one, a private Xvfb is
+# started on a free display number and ends when the shell that sourced this does.
+if [ -z "${DISPLAY:-}" ] && command -v Xvfb >/dev/null 2>&1; then
+  SELLETEC_XFD="$(mktemp)"
+  SELLETEC_SHELL=$BASHPID
+  ( ( Xvfb -displayfd 9 -screen 0 1280x1024x24 -nolisten tcp 9>"$SELLETEC_XFD" & x=$!
+      while kill -0 "$SELLETEC_SHELL" && kill -0 $x; do sleep 1; done; kill $x ) >/dev/null 2>&1 & )
+  for SELLETEC_I in $(seq 100); do [ -s "$SELLETEC_XFD" ] && break; sleep 0.1; done
+  if [ -s "$SELLETEC_XFD" ]; then export DISPLAY=":$(cat "$SELLETEC_XFD")"; fi
+  rm -f "$SELLETEC_XFD"
+fi

@@ -315,7 +315,7 @@ namespace BelneLix.Tests
         }
 
         // Just what ServerLink and IspBurner read, on 127.0.0.1.
-        class MiniServer : IDisposable
+        internal class MiniServer : IDisposable
         {
             readonly HttpListener http = new HttpListener();
             public readonly string Url;
@@ -363,7 +363,7 @@ namespace BelneLix.Tests
 
         // A board on a pseudo-terminal, recorded as COMn in the registry and linked as ./COMn, the
         // way stubs/board runs it.
-        class PtyPort : IDisposable
+        internal class PtyPort : IDisposable
         {
             readonly Pty pty = new Pty();
             readonly Board board;

@@ -22,8 +22,8 @@ namespace BelneLix.Tests
         static Dictionary<string, object> D(string text) { return Json.Deserialize<Dictionary<string, object>>(text); }
         static string S(Dictionary<string, object> m, string k) { object v; return m.TryGetValue(k, out v) && v != null ? Convert.ToString(v) : null; }
         static string Sha(byte[] b) { using (var s = SHA256.Create()) return BitConverter.ToString(s.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
-        static int FreeTcp() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
-        static int FreeUdp() { using (var u = new UdpClient(0)) return ((IPEndPoint)u.Client.LocalEndPoint).Port; }
+        internal static int FreeTcp() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+        internal static int FreeUdp() { using (var u = new UdpClient(0)) return ((IPEndPoint)u.Client.LocalEndPoint).Port; }
 
         // ---- a hub with a server played by an HttpListener on 127.0.0.1 ----
 
@@ -381,7 +381,7 @@ namespace BelneLix.Tests
 
         // ---- ports: a link played by the test ----
 
-        sealed class FakeLink : ISerialLink, IDisposable
+        internal sealed class FakeLink : ISerialLink, IDisposable
         {
             public readonly BlockingCollection<byte[]> ToRead = new BlockingCollection<byte[]>();
             public readonly List<string> Written = new List<string>();

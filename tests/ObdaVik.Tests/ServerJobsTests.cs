@@ -400,7 +400,7 @@ namespace BelneLix.Tests
 
         // The Selletec server, as far as a test needs it: each request answered by a function of
         // its file name and key.
-        sealed class FakeServer : IDisposable
+        internal sealed class FakeServer : IDisposable
         {
             readonly HttpListener listener = new HttpListener();
             readonly Func<string, string, KeyValuePair<int, string>> answer;

@@ -2,20 +2,49 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Web.Script.Serialization;
+using SelletecBoards;
 using Xunit;
 
 namespace BelneLix.Tests
 {
+    // The settings folder, the app data folder, the phone ports and Application.Exit are
+    // process-wide, so these tests run alone.
+    [CollectionDefinition("window", DisableParallelization = true)]
+    public class WindowCollection { }
+
     // What the window hands on: the launcher flags, the admin state it shows,
-    // and the update and installer downloads it starts.
-    public class WindowTests
+    // and the update and installer downloads it starts; then the window's own jobs, through
+    // MainForm and the parts it owns, joined as it joins them.
+    [Collection("window")]
+    public class WindowTests : IDisposable
     {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "selletec-window-" + Guid.NewGuid().ToString("N"));
+        readonly string dataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        MainForm form;
+
+        public WindowTests()
+        {
+            Settings.DirOverride = Path.Combine(dir, "settings");
+            // Updater's flag, the logs and the board cache go to this test's own folder.
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "data"));
+        }
+
+        public void Dispose()
+        {
+            Quit();
+            Settings.DirOverride = null;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+            try { Directory.Delete(dir, true); } catch (IOException) { }
+        }
+
         [Fact]
         public void UpdatedRestartStartsTheWindow()
         {
@@ -76,6 +105,7 @@ namespace BelneLix.Tests
             readonly HttpListener http = new HttpListener();
             public readonly string Url;
             public byte[] Download = new byte[0];
+            public readonly AutoResetEvent Asked = new AutoResetEvent(false);
 
             public FakeServer()
             {
@@ -96,6 +126,7 @@ namespace BelneLix.Tests
                     HttpListenerContext c;
                     try { c = http.GetContext(); } catch (Exception) { return; }
                     string path = c.Request.Url.AbsolutePath;
+                    Asked.Set();
                     byte[] body;
                     if (path.EndsWith("/register.php")) { c.Response.StatusCode = 201; body = Encoding.UTF8.GetBytes("{\"key\":\"k1\"}"); }
                     else if (path.EndsWith("/session.php"))
@@ -112,7 +143,6 @@ namespace BelneLix.Tests
 
         static ServerLink Online(FakeServer fake)
         {
-            Settings.DirOverride = Path.Combine(Path.GetTempPath(), "selletec-window-" + Guid.NewGuid().ToString("N"));
             var settings = Settings.Load();
             settings.ServerUrl = fake.Url;
             var link = new ServerLink(settings);
@@ -168,6 +198,164 @@ namespace BelneLix.Tests
                 Assert.Contains("not a Windows program", Wait(repair.Snapshot));
                 link.Stop();
             }
+        }
+
+        // ---- the window's jobs ----
+
+        // Program's --tray start, then the tray's Open: WinForms raises Load again on that first
+        // Show, and the start (heartbeat, phone hub, the last update's failure) must not run twice.
+        [Fact]
+        public void ATrayStartRunsTheStartOnce()
+        {
+            using (var fake = new FakeServer())
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Updater.FailedFlag));
+                File.WriteAllText(Updater.FailedFlag, "x");
+                var window = Window(fake.Url);
+                Assert.False(window.Visible);
+                Assert.False(File.Exists(Updater.FailedFlag));
+                window.Show();
+                Assert.Contains("The last update could not replace every file", Field<string>("lastFailure"));
+                Assert.True(window.Visible);
+            }
+        }
+
+        // The Phones page's buttons on a paired phone: trust uploads on, off, then forget it.
+        [Fact]
+        public void TrustUploadsOnAndOffThenForgetThePhone()
+        {
+            var settings = Settings.Load();
+            settings.Phones.Add(new PairedPhone { Id = "p1", Name = "Pixel", SecretHash = Settings.Hash("s3cret"), PairedAt = "2024-05-01 10:00" });
+            settings.Save();
+            var hub = new PhoneHub(settings, new ServerLink(settings));
+            hub.SetTrust("p1", true);
+            Assert.True(Settings.Load().Phones.Single().TrustUploads);
+            hub.SetTrust("p1", false);
+            Assert.False(Settings.Load().Phones.Single().TrustUploads);
+            hub.Forget("p1");
+            Assert.Empty(settings.Phones);
+            Assert.Empty(Settings.Load().Phones);
+        }
+
+        // The Programmers page: the ArduinoISP's port picked, then the Uno bootloader the server
+        // serves burned onto the ATmega328P behind it.
+        [Fact]
+        public void BurnThroughTheProgrammerPickedInTheWindow()
+        {
+            string loader = DeviceJobsTests.Hex(1480, 0x7800);
+            int end = 0x7800 + 1480;
+            var isp = new ArduinoIsp("2341", "0043", "Arduino Uno");
+            using (var server = new DeviceJobsTests.MiniServer(loader, end))
+            using (new DeviceJobsTests.PtyPort(isp, 241))
+            {
+                Window(server.Url);
+                var hub = Field<PhoneHub>("hub");
+                Until(() => Field<ServerLink>("server").Unlocked && hub.Boards.Snapshot().Any(b => b.Port == "COM241"));
+                hub.Isp.Pick("COM241");
+                hub.Isp.Burn("COM241", "uno");
+                Until(() => (string)hub.Isp.Snapshot()["status"] != "running");
+                Assert.Equal("done", hub.Isp.Snapshot()["status"]);
+            }
+            Assert.Equal(new[] { 0xFF, 0xDA, 0xFD, 0xCF }, new[] { isp.Low, isp.High, isp.Ext, isp.Lock });
+            Assert.Equal(1479 & 0xFF, isp.Flash[end - 1]);
+        }
+
+        // The Settings page's Test and Change buttons.
+        [Fact]
+        public void AnAddressIsTestedThenChangedTo()
+        {
+            using (var good = new ServerJobsTests.FakeServer((path, key) => new KeyValuePair<int, string>(200, "{\"ok\":true}")))
+            using (var other = new ServerJobsTests.FakeServer((path, key) => new KeyValuePair<int, string>(200, "<html>Router login</html>")))
+            {
+                var link = new ServerLink(Settings.Load());
+                Assert.Contains("not like a Obdavik", link.TestServer(other.Url));
+                Assert.Null(link.TestServer(good.Url));
+                link.ChangeServer(good.Url);
+                link.Stop();
+                Assert.Equal(good.Url, Settings.Load().ServerUrl);
+            }
+        }
+
+        // The Settings page's tool paths: what is saved is what the flashers' tool lookup finds
+        // once VendorTools has forgotten the last lookup.
+        [Fact]
+        public void ASavedToolPathIsUsedAfterForget()
+        {
+            var bossac = BossacAdapter.ForUnoR4WiFi();
+            var settings = Settings.Load();
+            settings.ToolPaths = new Dictionary<string, string> { { "bossac", Path.Combine(dir, "old", "bossac.exe") } };
+            settings.Save();
+            Assert.Equal(Path.Combine(dir, "old", "bossac.exe"), bossac.ToolState().Path);
+            settings.ToolPaths["bossac"] = Path.Combine(dir, "new", "bossac.exe");
+            settings.Save();
+            VendorTools.Forget();
+            Assert.Equal(Path.Combine(dir, "new", "bossac.exe"), bossac.ToolState().Path);
+        }
+
+        // Quit from the tray lets go of the phone hub, the serial page's port and the server link.
+        [Fact]
+        public void QuitReleasesTheHubTheWatchedPortAndTheServerLink()
+        {
+            var uno = new Uno("2341", "0043", "Arduino Uno") { Port = "COM242" };
+            Records.Add(uno);
+            try
+            {
+                using (var fake = new FakeServer())
+                {
+                    Window(fake.Url);
+                    var hub = Field<PhoneHub>("hub");
+                    var server = Field<ServerLink>("server");
+                    var port = new PhoneTests.FakeLink();
+                    hub.Serial.OpenLink = (name, baud) => port;
+                    Until(() => hub.Boards.Snapshot().Any(b => b.Port == "COM242"));
+                    hub.Serial.UiOpen(new Dictionary<string, object> { { "port", "COM242" }, { "baud", 115200 } });
+                    Assert.True(hub.Serial.IsWatched("COM242"));
+                    Quit();
+                    Assert.True(port.Disposed);
+                    Assert.False(hub.Serial.IsWatched("COM242"));
+                    Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", PhoneHub.WsPortOverride).Close());
+                    // No check reaches the server any more, not even one asked for.
+                    fake.Asked.Reset();
+                    server.CheckNow();
+                    Assert.False(fake.Asked.WaitOne(2000));
+                }
+            }
+            finally { Records.Remove(uno); }
+        }
+
+        // The window as Program starts it with --tray, on a server of the test's: Application.Run's
+        // Show makes it and runs its Load, and it stays hidden.
+        MainForm Window(string serverUrl)
+        {
+            var s = Settings.Load();
+            s.ServerUrl = serverUrl;
+            s.Save();
+            PhoneHub.WsPortOverride = PhoneTests.FreeTcp();
+            PhoneHub.DiscoveryPortOverride = PhoneTests.FreeUdp();
+            PhoneHub.ServerDiscoveryPortOverride = PhoneTests.FreeUdp();
+            form = new MainForm(true, false);
+            form.Show();
+            return form;
+        }
+
+        T Field<T>(string name)
+        {
+            return (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        // The tray's Quit.
+        void Quit()
+        {
+            if (form == null) return;
+            typeof(MainForm).GetMethod("Quit", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            form.Dispose();
+            form = null;
+        }
+
+        static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
+            Assert.True(done());
         }
     }
 }

@@ -363,7 +363,7 @@ namespace BelneLix.Tests
         }
 
         // Just what ServerLink and IspBurner read, on 127.0.0.1.
-        class MiniServer : IDisposable
+        internal class MiniServer : IDisposable
         {
             readonly HttpListener http = new HttpListener();
             public readonly string Url;

@@ -413,15 +413,18 @@ namespace BelneLix
             ApiResult r = Call("POST", "session.php", settings.Key,
                 "{\"platform\":" + json.Serialize(Platform()) + ",\"appVersion\":\"" + Version + "\"}",
                 HealthTimeoutMs, null);
-            if (r.Status == 200)
+            Dictionary<string, object> res = null;
+            // A 200 whose body isn't a JSON object (a hotel's login page, say) counts as a failed
+            // check; a missing part reads as switched off.
+            try { if (r.Status == 200) res = json.Deserialize<Dictionary<string, object>>(r.Body); } catch { }
+            if (res != null)
             {
-                var res = json.Deserialize<Dictionary<string, object>>(r.Body);
-                var feat = res["features"] as Dictionary<string, object>;
-                var dev = res["device"] as Dictionary<string, object>;
+                var feat = res.ContainsKey("features") ? res["features"] as Dictionary<string, object> : null;
+                var dev = res.ContainsKey("device") ? res["device"] as Dictionary<string, object> : null;
                 // Only a JSON boolean true switches a feature on.
-                Builds = feat != null && true.Equals(feat["builds"]);
-                Ai = feat != null && true.Equals(feat["ai"]);
-                DeviceName = dev != null ? Convert.ToString(dev["name"]) : null;
+                Builds = feat != null && feat.ContainsKey("builds") && true.Equals(feat["builds"]);
+                Ai = feat != null && feat.ContainsKey("ai") && true.Equals(feat["ai"]);
+                DeviceName = dev != null && dev.ContainsKey("name") ? Convert.ToString(dev["name"]) : null;
                 // Who it belongs to - null when no one is signed in.
                 var u = res.ContainsKey("user") ? res["user"] as Dictionary<string, object> : null;
                 SignedIn = u != null;

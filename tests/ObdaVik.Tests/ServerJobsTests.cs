@@ -308,9 +308,11 @@ namespace BelneLix.Tests
             }
         }
 
-        // Three missed checks take it offline; a 503 at once, with the server's message.
+        // Three missed checks take it offline; a 503 at once, with the server's message; a 200 that
+        // isn't JSON (a login page on the way) is a missed check too.
         [Theory]
         [InlineData(500, "{}", 3, "(500)")]
+        [InlineData(200, "<html>Sign in to the hotel Wi-Fi</html>", 3, "(200)")]
         [InlineData(503, "{\"ok\":false,\"error\":\"Maintenance until 22:00.\"}", 1, "Maintenance until 22:00.")]
         public void MissedChecksTakeItOffline(int status, string body, int misses, string message)
         {

@@ -563,6 +563,13 @@ namespace BelneLix
         }
         Raise();
       }
+      catch (Exception)
+      {
+        // A list that can't be read (a failed call, or a 200 that isn't the list) is a failed
+        // fetch too; on this pool thread it would otherwise end the app.
+        lock (gate) listError = "Can't fetch the board list from the server.";
+        Raise();
+      }
       finally { Interlocked.Exchange(ref fetching, 0); }
     }
 

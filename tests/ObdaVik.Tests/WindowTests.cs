@@ -260,6 +260,18 @@ namespace BelneLix.Tests
             Assert.Equal(1479 & 0xFF, isp.Flash[end - 1]);
         }
 
+        // A picked programmer whose board list comes back unreadable shows that as the pick's
+        // error; thrown on the fetch's pool thread, it would end the app.
+        [Fact]
+        public void AnUnreadableBoardListIsThePicksError()
+        {
+            var isp = new IspBurner((action, fields) => new ApiResult { Status = 200, Body = "<html>Sign in</html>" },
+                                    () => new List<PcBoard>(), (who, what, ok, ms, error) => { });
+            isp.Pick("COM241");
+            Until(() => isp.Snapshot()["error"] != null);
+            Assert.Equal("Can't fetch the board list from the server.", isp.Snapshot()["error"]);
+        }
+
         // The Settings page's Test and Change buttons.
         [Fact]
         public void AnAddressIsTestedThenChangedTo()

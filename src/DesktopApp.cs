@@ -48,11 +48,12 @@ namespace BelneLix
                 byte[] data = Request(CMD_PROBE, new byte[0], 300);
                 string s = Encoding.ASCII.GetString(data);
                 if (!s.StartsWith("SELLETEC1 ")) return false;
-                string[] parts = s.Substring(8).Split(' ');
+                // The fields follow the ten-character prefix: chip, board, page size.
+                string[] parts = s.Substring(10).Split(' ');
                 // A page size that is missing, unparsable or not positive keeps the current value,
-                // which is 128 by default. A reply with fewer than four fields still counts as a
+                // which is 128 by default. A reply with fewer than three fields still counts as a
                 // successful probe.
-                if (parts.Length >= 4) { Chip = parts[0]; Board = parts[1]; int ps; if (int.TryParse(parts[3], out ps) && ps > 0) PageSize = ps; }
+                if (parts.Length >= 3) { Chip = parts[0]; Board = parts[1]; int ps; if (int.TryParse(parts[2], out ps) && ps > 0) PageSize = ps; }
                 return true;
             }
             catch (UploadException) { return false; }

@@ -163,6 +163,26 @@ namespace BelneLix.Tests
             Assert.StartsWith("The board didn't answer the Selletec bootloader", Refusal(() => new Mb1(link).Upload(Image(100), null, p => { })));
         }
 
+        // The probe's answer is "SELLETEC1 <chip> <board> <page size>"; the chip checked is the one
+        // it names.
+        [Fact]
+        public void Mb1ChecksTheChipItsProbeNames()
+        {
+            var reply = new List<byte> { 0x00, 0 };
+            reply.AddRange(Encoding.ASCII.GetBytes("SELLETEC1 atmega328p uno 128"));
+            reply[1] = (byte)(reply.Count - 2);
+            ushort crc = 0xFFFF;    // CRC-16/CCITT-FALSE of status, length and data
+            foreach (var b in reply)
+            {
+                crc ^= (ushort)(b << 8);
+                for (int i = 0; i < 8; i++) crc = (crc & 0x8000) != 0 ? (ushort)((crc << 1) ^ 0x1021) : (ushort)(crc << 1);
+            }
+            var frame = new byte[] { 0x4D }.Concat(reply).Concat(new[] { (byte)(crc >> 8), (byte)crc }).ToArray();
+            var link = new ScriptLink(w => frame);
+            Assert.StartsWith("This board's chip is atmega328p, but the code was built for atmega4809.",
+                              Refusal(() => new Mb1(link).Upload(Image(100), "atmega4809", p => { })));
+        }
+
         // -- StkIsp and the fuse rules ----------------------------------------------------------
 
         static string Sha(string text)

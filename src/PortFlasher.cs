@@ -199,7 +199,8 @@ namespace BelneLix
             List<PcBoard> boards = BoardWatcher.Query();
             PcBoard sketch = boards.Find(b => b.Port == port);
             int pidValue = -1;
-            if (sketch != null) int.TryParse(sketch.Pid, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out pidValue);
+            // A failed TryParse leaves 0 in its out value, which would read as a bootloader's PID.
+            if (sketch != null && !int.TryParse(sketch.Pid, NumberStyles.HexNumber, CultureInfo.InvariantCulture, out pidValue)) pidValue = -1;
             // pidValue stays -1 when the port isn't listed or its PID isn't hex, so the board gets
             // touched. For example, PID "8036" has bit 15 set (a sketch), while "0036" doesn't
             // (bootloader).

@@ -42,6 +42,19 @@ namespace BelneLix.Tests
             Assert.False(board.InBootloader);   // reset into the sketch
         }
 
+        // A sketch's port listed without its USB ids (no PID to read) is touched into the
+        // bootloader, not taken for the bootloader already.
+        [Fact]
+        public void APortListedWithoutItsIdsIsTouchedIntoTheBootloader()
+        {
+            var board = new SamBa("2341", "", "004D", "Arduino Zero");
+            board.Reenumerated = (vid, pid) => Records.Move(board, vid, pid);
+            var fw = Sketch();
+            using (new DeviceJobsTests.PtyPort(board, 245))
+                Assert.Equal("ATSAMD21G18A", PortFlasher.FlashOnPort(new BoardSpec("zero", "Arduino Zero", "bossa", 115200, null, "bin"), "COM245", fw, null, null));
+            Assert.Equal(fw[fw.Length - 1], board.Flash[0x2000 + fw.Length - 1]);
+        }
+
         [Fact]
         public void AMonitorThatNeverAnswersDidntAnswer()
         {

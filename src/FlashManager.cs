@@ -147,6 +147,9 @@ namespace BelneLix {
             // starting.
             lock (gate) {
                 if (current != null) {
+                    // A monitor Validate paused for this request gets its port back, unless the
+                    // running upload holds that port and gives it back itself.
+                    if (PortResume != null && current.Port != req.Port) try { PortResume(req.Port); } catch (Exception) { }
                     Send(phoneId, id, "failed", 0,
                          "Another upload is already running on this computer. Wait for it to finish, then try again.",
                          null, req.Port, req.Board.Id);

@@ -336,7 +336,9 @@ namespace BelneLix.Tests
         [Fact]
         public void AnUntrustedUploadIsAskedDeclinedOrCancelledAndHoldsTheOnlySlot()
         {
-            var up = new Uploads(false, Uno("COM5"));
+            var up = new Uploads(false, Uno("COM5", "COM6"));
+            up.Fm.PortBusy = p => p == "COM6";
+            up.Fm.PortSuspend = p => true;
             up.Fm.AskUser = r => false;
             up.Fm.Submit("p1", "Pixel", FlashMsg("a"));
             Assert.Equal(new[] { "waiting_confirm", "declined" }, up.Until("a"));
@@ -347,7 +349,8 @@ namespace BelneLix.Tests
             up.Fm.AskUser = r => { asked.Set(); answer.Wait(5000); return true; };
             up.Fm.Submit("p1", "Pixel", FlashMsg("b"));
             Assert.True(asked.Wait(5000));
-            up.Fm.Submit("p2", "Other", FlashMsg("c"));
+            // Refused while b holds the slot, and COM6's monitor, paused for it, gets its port back.
+            up.Fm.Submit("p2", "Other", FlashMsg("c", port: "COM6"));
             Assert.Contains("Another upload is already running", Assert.Single(up.Until("c")));
             up.Fm.Cancel("p2", "b");
             up.Fm.Cancel("p1", "b");
@@ -355,7 +358,7 @@ namespace BelneLix.Tests
             // A cancel from the phone wins over the yes that came after it.
             Assert.Equal(new[] { "waiting_confirm", "cancelled" }, up.Until("b"));
             up.Settle();
-            Assert.Equal(new[] { "COM5", "COM5" }, up.Resumed);
+            Assert.Equal(new[] { "COM5", "COM6", "COM5" }, up.Resumed);
         }
 
         [Fact]

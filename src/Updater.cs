@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -254,8 +255,10 @@ namespace BelneLix
 
                 string script = Path.Combine(Root, "apply-update.cmd");
                 // The current PID is embedded so the script waits for this very process to exit
-                // before copying.
-                File.WriteAllText(script, UpdatePackage.Script(Process.GetCurrentProcess().Id, staging, appDir, FailedFlag), Encoding.ASCII);
+                // before copying. cmd.exe reads a batch file in the OEM code page, so the folders
+                // are written in it: in ASCII an accented user name would turn into question marks.
+                File.WriteAllText(script, UpdatePackage.Script(Process.GetCurrentProcess().Id, staging, appDir, FailedFlag),
+                                  Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
 
                 // The state becomes Ready before ReadyToRestart fires, so a handler can call
                 // LaunchScript straight away.

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -196,6 +197,26 @@ namespace BelneLix.Tests
                 fake.Download = Encoding.ASCII.GetBytes("#!/bin/sh");
                 repair.Start(new UpdateOffer { VersionCode = 3, Sha256 = Sha(fake.Download), Url = "app-download.php?app=setup&v=3" });
                 Assert.Contains("not a Windows program", Wait(repair.Snapshot));
+                link.Stop();
+            }
+        }
+
+        // An accepted update is staged, and its helper script names the folders as cmd.exe reads
+        // them (in the OEM code page), an accented user name included.
+        [Fact]
+        public void AnAcceptedUpdateIsStagedWithAScriptThatNamesItsFolders()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(dir, "Jürgen"));
+            using (var fake = new FakeServer())
+            {
+                var link = Online(fake);
+                var updater = new Updater(link);
+                fake.Download = Zip("ObdaVik.exe");
+                updater.Start(new UpdateOffer { VersionCode = 12, Sha256 = Sha(fake.Download), Url = "app-download.php?v=12" });
+                for (int i = 0; i < 100 && updater.State == Updater.Phase.Downloading; i++) Thread.Sleep(100);
+                Assert.Equal(Updater.Phase.Ready, updater.State);
+                var oem = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+                Assert.Contains("\"" + Path.Combine(Updater.Dir, "staging-12") + "\"", File.ReadAllText(Path.Combine(Updater.Dir, "apply-update.cmd"), oem));
                 link.Stop();
             }
         }

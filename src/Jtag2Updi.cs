@@ -33,7 +33,7 @@ namespace BelneLix
             {
                 new KeyValuePair<int, int>(0x1282, 0x01),   // OSCCFG: 20 MHz
                 new KeyValuePair<int, int>(0x1285, 0xC9),   // SYSCFG0
-                new KeyValuePair<int, int>(0x1288, 0x00),   // SYSCFG1
+                new KeyValuePair<int, int>(0x1288, 0x00),   // BOOTEND: no boot section, the sketch has all the flash
             },
         };
     }

@@ -392,6 +392,7 @@ namespace BelneLix
             // Taken once, so the null check and the field reads below use the same object.
             var state = Notice;
             var u = Update;
+            var inst = Installer;
             return new Dictionary<string, object> {
                 { "off", Off },
                 // the outage and why, so the desktop window can present itself the way the web page can
@@ -403,8 +404,8 @@ namespace BelneLix
                     { "id", state.Id }, { "text", state.Text }, { "level", state.Level } } },
                 { "update", u == null ? null : new Dictionary<string, object> {
                     { "versionName", u.VersionName }, { "notes", u.Notes }, { "required", u.Required }, { "sizeBytes", u.SizeBytes } } },
-                { "installer", Installer == null ? null : new Dictionary<string, object> {
-                    { "versionName", Installer.VersionName }, { "notes", Installer.Notes }, { "sizeBytes", Installer.SizeBytes } } },
+                { "installer", inst == null ? null : new Dictionary<string, object> {
+                    { "versionName", inst.VersionName }, { "notes", inst.Notes }, { "sizeBytes", inst.SizeBytes } } },
                 // this build's version against the published ones
                 { "appVersion", AppVersionJson() },
             };

@@ -187,6 +187,8 @@ namespace BelneLix
 
       lock (gate)
       {
+        // Looked up again under the gate: another open, or the last close, may have come since.
+        watches.TryGetValue(port, out w);
         if (w == null)
         {
           PortMonitor mon;
@@ -197,6 +199,12 @@ namespace BelneLix
           w = new Watch { Monitor = mon };
           watches[port] = w;
           if (this.log != null) this.log(phoneName ?? "This PC", "Watching " + port, true, 0, null);
+        }
+        // A re-open the port refuses adds no share and leaves the settings the port runs with.
+        else if (w.Monitor != null)
+        {
+          try { w.Monitor.Configure(baud, dtr, rts); }
+          catch (Exception ex) { reply(alreadyHeld, ex.Message, alreadyHeld ? w : null); return; }
         }
         // Phones is a list, so it is kept free of duplicates by hand. Locals is a set.
         if (phoneId != null && !w.Phones.Contains(phoneId)) w.Phones.Add(phoneId);
@@ -209,8 +217,6 @@ namespace BelneLix
         // A paused watch has no monitor. The new settings are only stored here, and ResumeWatch
         // opens the port with them.
         if (w.Monitor == null) { reply(true, null, w); return; } // watching a port that is off the air - see SuspendWatch
-        try { w.Monitor.Configure(baud, dtr, rts); }
-        catch (Exception ex) { reply(false, ex.Message, (Watch)null); return; }
       }
       reply(true, null, w);
       Raise();

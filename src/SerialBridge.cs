@@ -405,15 +405,16 @@ namespace BelneLix
     private void OnChunk(string port, byte[] data)
     {
       List<string> phones, locals;
+      Dictionary<string, bool> seal;
       Watch w;
-      // The watchers are copied under the gate. Sending happens outside it, so a slow sink cannot
-      // hold up opens and closes.
-      lock (gate) { if (!watches.TryGetValue(port, out w)) return; phones = w.Phones.ToList(); locals = w.Locals.ToList(); }
+      // The watchers, and whether each phone is sealed to, are copied under the gate. Sending
+      // happens outside it, so a slow sink cannot hold up opens and closes.
+      lock (gate) { if (!watches.TryGetValue(port, out w)) return; phones = w.Phones.ToList(); locals = w.Locals.ToList(); seal = new Dictionary<string, bool>(w.Enc); }
       // The plain message is built once and shared by every phone that is not sealed.
       var plain = new Dictionary<string, object> { { "t", "serialData" }, { "port", port }, { "data", Convert.ToBase64String(data) } };
       foreach (var p in phones)
       {
-        bool enc; w.Enc.TryGetValue(p, out enc);
+        bool enc; seal.TryGetValue(p, out enc);
         var k = enc && SharedKey != null ? SharedKey(p) : null;
         send(p, k == null ? plain : new Dictionary<string, object> { { "t", "serialData" }, { "port", port }, { "edata", Convert.ToBase64String(SerialCrypto.Seal(data, k)) } });
       }

@@ -732,6 +732,9 @@ namespace BelneLix
             // Set before closing anything, so the loops treat the exceptions that closing causes
             // as a signal to exit.
             stopping = true; boards.Dispose();
+            // The ping and PC-state timers would otherwise go on firing and hold the hub.
+            if (pinger != null) pinger.Dispose();
+            if (pcTimer != null) pcTimer.Dispose();
             serial.Dispose();
             wan.Dispose();
             try { if (listener != null) listener.Stop(); } catch { }

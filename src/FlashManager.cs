@@ -221,7 +221,8 @@ namespace BelneLix {
             catch (FormatException) { throw new UploadException("The firmware didn't arrive intact. Try again."); }
             if (bytes.Length == 0) throw new UploadException("The firmware is empty.");
             // The size limit is checked before hashing, so an oversized payload isn't hashed.
-            if (bytes.Length > MaxBytes) throw new UploadException("This firmware is too large to upload.");
+            // A raw binary (an ESP32's) has its own, larger limit.
+            if (bytes.Length > (board.Output == "bin" ? MaxBytesBin : MaxBytes)) throw new UploadException("This firmware is too large to upload.");
 
             // Compared in lower case, so either hex case is accepted; a missing hash never
             // matches.

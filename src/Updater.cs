@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -133,8 +134,11 @@ namespace BelneLix
             // Start whichever launcher exists and remove the other names.
             var launchers = new List<string> { Exe };
             launchers.AddRange(LegacyExes);
-            // Launchers are tried in order, new name first. The first one found is started and the
-            // other names are deleted. If none exists, nothing is started.
+            // The names the update ships go first, so an old copy left under another name isn't
+            // the one started (with the new one deleted).
+            launchers = launchers.OrderBy(l => File.Exists(Path.Combine(staging, l)) ? 0 : 1).ToList();
+            // Launchers are tried in order, shipped ones first, then new name first. The first one
+            // found is started and the other names are deleted. If none exists, nothing is started.
             foreach (var l in launchers)
             {
                 sb.Append("if exist " + Q(Path.Combine(appDir, l)) + " (\r\n");

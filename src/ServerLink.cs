@@ -134,6 +134,9 @@ namespace BelneLix
         /// time. The one that loses just returns.
         /// </summary>
         private int busy;
+        /// <summary>Held while a desktop with no key registers, so a CheckInNow beside a beat
+        /// doesn't register a second device.</summary>
+        private readonly object registering = new object();
 
         public ServerLink(Settings settings)
         {
@@ -406,8 +409,9 @@ namespace BelneLix
         {
             // With no key, register first. A failed registration has already set the state, so
             // check-in is skipped.
-            if (settings.Key == null && !Register())
-                return;
+            lock (registering)
+                if (settings.Key == null && !Register())
+                    return;
 
             Stopwatch timer = Stopwatch.StartNew();
             ApiResult r = Call("POST", "session.php", settings.Key,

@@ -75,9 +75,7 @@ namespace BelneLix
         {
             this.settings = settings;
             this.server = server;
-            Func<string, bool> trustOf = IsTrusted;
-            Func<List<PcBoard>> ports = () => boards.Snapshot();
-            flash = new FlashManager(trustOf, ports, SendToPhone, Log);
+            flash = new FlashManager(IsTrusted, () => boards.Snapshot(), SendToPhone, Log);
             flash.Changed += Raise;
             // Each busy=true is paired with a busy=false, keeping the working counter balanced and
             // board polling paused only while a job runs.
@@ -425,8 +423,8 @@ namespace BelneLix
                 // The phone's flag arrives through Convert.ToString, so a JSON true reads as
                 // "True". Sealing also needs a key, so it stays off while serial traffic is set to
                 // plain or the phone has no stored secret.
-                bool sealed_ = Str(m, "sealed") == "True" && LanKey(phoneId) != null;
-                session = new PhoneSession { Id = phoneId, Name = name, Address = ws.RemoteAddress, ConnectedAt = DateTime.Now, Socket = ws, Sealed = sealed_ };
+                bool isSealed = Str(m, "sealed") == "True" && LanKey(phoneId) != null;
+                session = new PhoneSession { Id = phoneId, Name = name, Address = ws.RemoteAddress, ConnectedAt = DateTime.Now, Socket = ws, Sealed = isSealed };
                 sessions.Add(session);
                 Dictionary<string, object> welcome = new Dictionary<string, object>
                 {
@@ -437,7 +435,7 @@ namespace BelneLix
                     { "server", ServerInfo() },
                     { "pc", PcSnapshot(sessions.Count) },
                     { "caps", new List<object> { "boards", "flash", "serial", "sealed" } },
-                    { "sealed", sealed_ },
+                    { "sealed", isSealed },
                     { "boards", BoardList() },
                     { "flashMode", IsTrusted(phoneId) ? "trusted" : "ask" }
                 };
@@ -474,9 +472,9 @@ namespace BelneLix
                 byte[] raw = null;
                 try { raw = d == null ? null : Convert.FromBase64String(d); } catch (FormatException) { }
                 // A missing, non-base64 or unopenable envelope is dropped silently, with no reply.
-                byte[] text2 = key == null || raw == null ? null : SerialCrypto.Open(raw, key);
-                if (text2 == null) return;
-                m = Parse(Encoding.UTF8.GetString(text2));
+                byte[] opened = key == null || raw == null ? null : SerialCrypto.Open(raw, key);
+                if (opened == null) return;
+                m = Parse(Encoding.UTF8.GetString(opened));
                 if (m == null) return;
                 wasSealed = true;
             }
@@ -626,8 +624,8 @@ namespace BelneLix
                     string answer = Answer + json.Serialize(new Dictionary<string, object> {
                         { "desktopId", settings.DesktopId }, { "name", Environment.MachineName },
                         { "port", WsListenPort }, { "hosts", LanAddresses() } });
-                    byte[] y = Encoding.UTF8.GetBytes(answer);
-                    udp.Send(y, y.Length, from);
+                    byte[] bytes = Encoding.UTF8.GetBytes(answer);
+                    udp.Send(bytes, bytes.Length, from);
                 }
                 catch (SocketException) { if (stopping) break; }
                 catch (ObjectDisposedException) { break; }
@@ -656,8 +654,8 @@ namespace BelneLix
                     catch (Exception) { }
                     if (answer.Count == 0) continue;
                     string text = ServerAnswer + json.Serialize(new Dictionary<string, object> { { "servers", answer } });
-                    byte[] y = Encoding.UTF8.GetBytes(text);
-                    udpServer.Send(y, y.Length, from);
+                    byte[] bytes = Encoding.UTF8.GetBytes(text);
+                    udpServer.Send(bytes, bytes.Length, from);
                 }
                 catch (SocketException) { if (stopping) break; }
                 catch (ObjectDisposedException) { break; }

@@ -125,7 +125,7 @@ namespace BelneLix
     private void ResumeWatch(string port, int attempt)
     {
       port = (port ?? "").ToUpperInvariant();
-      string ret = null;
+      string error = null;
       List<string> phones, locals;
       Watch w;
       lock (gate)
@@ -139,11 +139,11 @@ namespace BelneLix
           mon.Died += err => OnDied(port, err);
           w.Monitor = mon; w.Paused = false;
         }
-        catch (Exception ex) { ret = ex.Message; }
+        catch (Exception ex) { error = ex.Message; }
         // The lists are copied under the gate so the notices below can go out without holding it.
         phones = w.Phones.ToList(); locals = w.Locals.ToList();
       }
-      if (ret != null)
+      if (error != null)
       {
         if (attempt < ResumeRetryMs.Length)
         {
@@ -152,7 +152,7 @@ namespace BelneLix
           // are not blocked while the device comes back.
           ThreadPool.QueueUserWorkItem(_ => { Thread.Sleep(wait); ResumeWatch(port, attempt + 1); });
         }
-        else OnDied(port, "the port didn't come back after the upload: " + ret);
+        else OnDied(port, "the port didn't come back after the upload: " + error);
         return;
       }
       foreach (var p in phones) State(p, port, true, null, w);
@@ -193,7 +193,7 @@ namespace BelneLix
         {
           PortMonitor mon;
           try { mon = new PortMonitor(port, OpenLink(port, baud), baud, dtr, rts); }
-          catch (Exception ex) { reply(false, ex.Message, (Watch)null); return; }
+          catch (Exception ex) { reply(false, ex.Message, null); return; }
           mon.Chunk += data => OnChunk(port, data);
           mon.Died += why => OnDied(port, why);
           w = new Watch { Monitor = mon };

@@ -271,12 +271,12 @@ namespace BelneLix
         /// </summary>
         private void Ping()
         {
-            Stopwatch timer = Stopwatch.StartNew();
+            Stopwatch stopwatch = Stopwatch.StartNew();
             ApiResult r = Call("GET", "health.php", null, null, HealthTimeoutMs, null);
             if (r.Status == 200)
             {
                 failures = 0;
-                LatencyMs = (int)timer.ElapsedMilliseconds;
+                LatencyMs = (int)stopwatch.ElapsedMilliseconds;
                 LastContact = DateTime.Now;
                 // May clear updateAt, but the update check itself only runs after a successful
                 // check-in.
@@ -300,9 +300,9 @@ namespace BelneLix
                 WebsiteUrl = h.TryGetValue("webUrl", out url) && url is string ? (string)url : null;
 
                 // The server's own id, kept once it's been reported.
-                object sIdv;
-                if (h.TryGetValue("serverId", out sIdv) && sIdv is string && ((string)sIdv).Length > 0)
-                    ServerId = (string)sIdv;
+                object id;
+                if (h.TryGetValue("serverId", out id) && id is string && ((string)id).Length > 0)
+                    ServerId = (string)id;
 
                 // The website's revision is what tells this app that something may have
                 // changed. A change sends the update check straight away instead of waiting for
@@ -413,7 +413,7 @@ namespace BelneLix
                 if (settings.Key == null && !Register())
                     return;
 
-            Stopwatch timer = Stopwatch.StartNew();
+            Stopwatch stopwatch = Stopwatch.StartNew();
             ApiResult r = Call("POST", "session.php", settings.Key,
                 "{\"platform\":" + json.Serialize(Platform()) + ",\"appVersion\":\"" + Version + "\"}",
                 HealthTimeoutMs, null);
@@ -430,14 +430,14 @@ namespace BelneLix
                 Ai = feat != null && feat.ContainsKey("ai") && true.Equals(feat["ai"]);
                 DeviceName = dev != null && dev.ContainsKey("name") ? Convert.ToString(dev["name"]) : null;
                 // Who it belongs to - null when no one is signed in.
-                var u = res.ContainsKey("user") ? res["user"] as Dictionary<string, object> : null;
-                SignedIn = u != null;
-                UserName = u != null && u.ContainsKey("name") ? Convert.ToString(u["name"]) : null;
+                var user = res.ContainsKey("user") ? res["user"] as Dictionary<string, object> : null;
+                SignedIn = user != null;
+                UserName = user != null && user.ContainsKey("name") ? Convert.ToString(user["name"]) : null;
                 // What this person's plan includes, so the IDE can grey out whole windows
                 // instead of erroring when one is switched on.
                 Limits = res.ContainsKey("limits") ? res["limits"] as Dictionary<string, object> : null;
                 Admin.ApplySession(feat);
-                LatencyMs = (int)timer.ElapsedMilliseconds;
+                LatencyMs = (int)stopwatch.ElapsedMilliseconds;
                 LastContact = DateTime.Now;
                 failures = 0;
                 Set(ServerState.Online, null);
@@ -750,9 +750,9 @@ namespace BelneLix
         {
             try
             {
-                var e = json.Deserialize<Dictionary<string, object>>(r.Body);
-                if (e == null || !e.ContainsKey("error")) return null;
-                string s = Convert.ToString(e["error"]);
+                var reply = json.Deserialize<Dictionary<string, object>>(r.Body);
+                if (reply == null || !reply.ContainsKey("error")) return null;
+                string s = Convert.ToString(reply["error"]);
                 // Drop any link the message carries - it's for operators.
                 if (s != null && (s.Contains("http://") || s.Contains("https://")))
                     return "The server reported a problem. Please try again.";

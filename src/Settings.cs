@@ -50,7 +50,7 @@ namespace BelneLix
         public string DesktopId { get; set; }
         public string KeyProtected { get; set; }     // DPAPI-encrypted door-registration key, base64
         public List<PairedPhone> Phones { get; set; } // phones that can talk to this desktop directly
-        public bool PlainSerial { get; set; }               // print the serial monitor without timestamps
+        public bool PlainSerial { get; set; }               // serial traffic to phones goes unsealed (no LAN encryption)
 
         public Dictionary<string, string> ToolPaths { get; set; }
 

@@ -85,14 +85,14 @@ namespace BelneLix
         /// <summary>The oldest desktop app the site still accepts, or null when it accepts any.</summary>
         public int? AppMinSupported { get { lock (gate) { return appMinSupported; } } }
         /// <summary>
-        /// 11 is this build's version code and must match ParseUpdate and AppVersionJson. Published
+        /// ServerLink.VersionCode (11) is this build's version code. Published
         /// latest 12 makes this true; 11 does not.
         /// </summary>
-        public bool AppOutdated { get { lock (gate) { return appLatest.HasValue && appLatest.Value > 11; } } }
+        public bool AppOutdated { get { lock (gate) { return appLatest.HasValue && appLatest.Value > ServerLink.VersionCode; } } }
         /// <summary>
         /// A minimum of 12 makes this build unsupported; a minimum of 11 does not.
         /// </summary>
-        public bool AppUnsupported { get { lock (gate) { return appMinSupported.HasValue && 11 < appMinSupported.Value; } } }
+        public bool AppUnsupported { get { lock (gate) { return appMinSupported.HasValue && ServerLink.VersionCode < appMinSupported.Value; } } }
 
         /// <summary>Whole seconds left of the scheduled outage, counted from when the site last reported it;
         /// null when none is scheduled, and never below zero.</summary>
@@ -150,21 +150,21 @@ namespace BelneLix
 
         /// <summary>Merges what a health response carried: maintenance, notice, branding and the published
         /// app versions.</summary>
-        public void ApplyHealth(IDictionary<string, object> h)
+        public void ApplyHealth(IDictionary<string, object> health)
         {
-            if (h == null) return;
+            if (health == null) return;
             int? endsIn = null;
             int seconds;
             // A negative or non-integer countdown counts as none scheduled.
-            if (h.ContainsKey("maintenanceIn") && h["maintenanceIn"] != null && int.TryParse(Convert.ToString(h["maintenanceIn"]), out seconds) && seconds >= 0)
+            if (health.ContainsKey("maintenanceIn") && health["maintenanceIn"] != null && int.TryParse(Convert.ToString(health["maintenanceIn"]), out seconds) && seconds >= 0)
                 endsIn = seconds;
             // Only a boolean true counts; the string "true" or the number 1 do not.
-            bool down = h.ContainsKey("maintenance") && true.Equals(h["maintenance"]);
-            string whyDown = h.ContainsKey("maintenanceMessage") ? Convert.ToString(h["maintenanceMessage"]) : null;
-            AdminNotice fresh = ParseNotice(h.ContainsKey("notice") ? h["notice"] : null);
+            bool down = health.ContainsKey("maintenance") && true.Equals(health["maintenance"]);
+            string whyDown = health.ContainsKey("maintenanceMessage") ? Convert.ToString(health["maintenanceMessage"]) : null;
+            AdminNotice freshNotice = ParseNotice(health.ContainsKey("notice") ? health["notice"] : null);
             // brand always rides with it, so a dropped name can't outlive the studio that chose it
-            AdminBrand freshBrand = ParseBrand(h.ContainsKey("brand") ? h["brand"] : null);
-            var app = ParseAppVersions(h.ContainsKey("appVersions") ? h["appVersions"] : null);
+            AdminBrand freshBrand = ParseBrand(health.ContainsKey("brand") ? health["brand"] : null);
+            var app = ParseAppVersions(health.ContainsKey("appVersions") ? health["appVersions"] : null);
             bool changed;
             lock (gate)
             {
@@ -173,7 +173,7 @@ namespace BelneLix
                 // raising.
                 changed = endsIn.HasValue != maintenanceIn.HasValue || down != maintenance
                     || whyDown != maintenanceMessage
-                    || !((fresh == null) ? (notice == null) : (notice != null && fresh.Id == notice.Id))
+                    || !((freshNotice == null) ? (notice == null) : (notice != null && freshNotice.Id == notice.Id))
                     || freshBrand.AppName != brand.AppName || freshBrand.SupportEmail != brand.SupportEmail
                     || freshBrand.SupportPhone != brand.SupportPhone || freshBrand.Website != brand.Website
                     // publishing a different release, or clearing one, reaches a running app here
@@ -184,7 +184,7 @@ namespace BelneLix
                 maintenanceSeen = DateTime.UtcNow;
                 maintenance = down;
                 maintenanceMessage = whyDown;
-                notice = fresh;
+                notice = freshNotice;
                 brand = freshBrand;
                 appLatest = app.Item1;
                 appLatestName = app.Item2;
@@ -232,7 +232,7 @@ namespace BelneLix
             int.TryParse(d.ContainsKey("latest") ? Convert.ToString(d["latest"]) : "0", out latest);
             int.TryParse(d.ContainsKey("minSupported") && d["minSupported"] != null ? Convert.ToString(d["minSupported"]) : "0", out min);
             string name = d.ContainsKey("latestName") ? Convert.ToString(d["latestName"]) : "";
-            return Tuple.Create(latest > 0 ? (int?)latest : (int?)null, name, min > 0 ? (int?)min : (int?)null);
+            return Tuple.Create(latest > 0 ? (int?)latest : null, name, min > 0 ? (int?)min : null);
         }
 
         /// <summary>Notice shown to every web user, if the admin sent one that targets the desktop platform.</summary>
@@ -308,7 +308,7 @@ namespace BelneLix
             if (d == null) return null;
             int code;
             // Only a version newer than this build (11) is offered.
-            if (!d.ContainsKey("versionCode") || !int.TryParse(Convert.ToString(d["versionCode"]), out code) || code <= 11) return null;
+            if (!d.ContainsKey("versionCode") || !int.TryParse(Convert.ToString(d["versionCode"]), out code) || code <= ServerLink.VersionCode) return null;
             string sha256 = d.ContainsKey("sha256") ? Convert.ToString(d["sha256"]).ToLowerInvariant() : "";
             // Lowercased first, so an uppercase digest is accepted and signed in lowercase.
             if (sha256.Length != 64 || sha256.Any(c => !Uri.IsHexDigit(c))) return null;
@@ -390,9 +390,9 @@ namespace BelneLix
         public Dictionary<string, object> ToJson()
         {
             // Taken once, so the null check and the field reads below use the same object.
-            var state = Notice;
-            var u = Update;
-            var inst = Installer;
+            var currentNotice = Notice;
+            var currentUpdate = Update;
+            var currentInstaller = Installer;
             return new Dictionary<string, object> {
                 { "off", Off },
                 // the outage and why, so the desktop window can present itself the way the web page can
@@ -400,12 +400,12 @@ namespace BelneLix
                 { "brand", new Dictionary<string, object> {
                     { "appName", Brand.AppName }, { "supportEmail", Brand.SupportEmail },
                     { "supportPhone", Brand.SupportPhone }, { "website", Brand.Website } } },
-                { "notice", state == null ? null : new Dictionary<string, object> {
-                    { "id", state.Id }, { "text", state.Text }, { "level", state.Level } } },
-                { "update", u == null ? null : new Dictionary<string, object> {
-                    { "versionName", u.VersionName }, { "notes", u.Notes }, { "required", u.Required }, { "sizeBytes", u.SizeBytes } } },
-                { "installer", inst == null ? null : new Dictionary<string, object> {
-                    { "versionName", inst.VersionName }, { "notes", inst.Notes }, { "sizeBytes", inst.SizeBytes } } },
+                { "notice", currentNotice == null ? null : new Dictionary<string, object> {
+                    { "id", currentNotice.Id }, { "text", currentNotice.Text }, { "level", currentNotice.Level } } },
+                { "update", currentUpdate == null ? null : new Dictionary<string, object> {
+                    { "versionName", currentUpdate.VersionName }, { "notes", currentUpdate.Notes }, { "required", currentUpdate.Required }, { "sizeBytes", currentUpdate.SizeBytes } } },
+                { "installer", currentInstaller == null ? null : new Dictionary<string, object> {
+                    { "versionName", currentInstaller.VersionName }, { "notes", currentInstaller.Notes }, { "sizeBytes", currentInstaller.SizeBytes } } },
                 // this build's version against the published ones
                 { "appVersion", AppVersionJson() },
             };
@@ -422,7 +422,7 @@ namespace BelneLix
             return new Dictionary<string, object>
             {
                 { "warn", warn }, { "latest", AppLatest }, { "latestName", AppLatestName },
-                { "minSupported", AppMinSupported }, { "current", 11 }, { "currentName", "1.0.10" },
+                { "minSupported", AppMinSupported }, { "current", ServerLink.VersionCode }, { "currentName", ServerLink.Version },
             };
         }
 

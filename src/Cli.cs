@@ -314,7 +314,7 @@ namespace BelneLix
                 // Version falls back to text whenever the command line had an error, and still
                 // exits 0.
                 if (cmd.Format == "json" && cmd.Error == null)
-                    return JsonOk("version", new Dictionary<string, object> { { "app", "Selletec" }, { "version", "1.0.10" } });
+                    return JsonOk("version", new Dictionary<string, object> { { "app", "Selletec" }, { "version", ServerLink.Version } });
                 Console.WriteLine("Selletec 1.0.10");
                 return 0;
             }

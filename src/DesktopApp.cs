@@ -305,7 +305,7 @@ namespace BelneLix
             }
             catch { }
             j["addresses"] = PhoneHub.LanAddresses();
-            j["desktopVersion"] = "1.0.10";
+            j["desktopVersion"] = ServerLink.Version;
             return j;
         }
 

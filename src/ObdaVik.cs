@@ -330,8 +330,8 @@ public class WanSerial : IDisposable {
       return;
     }
 
-    ISerialLink port2;
-    try { port2 = OpenLink(port, baud); } catch (Exception e) {
+    ISerialLink link;
+    try { link = OpenLink(port, baud); } catch (Exception e) {
       api.Invoke("serial_close", new Dictionary<string, object> {
         { "reference", reference }, { "message", "Couldn't open " + port + ": " + e.Message } });
       return;
@@ -340,10 +340,10 @@ public class WanSerial : IDisposable {
     var sess = new Session { Ref = reference, Port = port, PhoneName = phone,
       Key = key, Baud = baud, Dtr = Bool(j, "dtr"), Rts = Bool(j, "rts") };
     try {
-      sess.Monitor = new PortMonitor(port, port2, baud, sess.Dtr, sess.Rts);
+      sess.Monitor = new PortMonitor(port, link, baud, sess.Dtr, sess.Rts);
     } catch (Exception e) {
       // The link is disposed here because no session owns it yet.
-      var disp = port2 as IDisposable;
+      var disp = link as IDisposable;
       if (disp != null) disp.Dispose();
       api.Invoke("serial_close", new Dictionary<string, object> {
         { "reference", reference }, { "message", "Couldn't open " + port + ": " + e.Message } });

@@ -59,11 +59,11 @@ namespace BelneLix
         // rundll32. If none of them starts, the first failure is reported.
         public static void OpenInDefaultBrowser(string url)
         {
-            Exception a = OnSta(() => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }));
-            if (a == null) return;
+            Exception shellError = OnSta(() => Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }));
+            if (shellError == null) return;
             if (OnSta(() => Process.Start(new ProcessStartInfo("explorer.exe", "\"" + url + "\"") { UseShellExecute = false })) == null) return;
             if (OnSta(() => Process.Start(new ProcessStartInfo("rundll32.exe", "url.dll,FileProtocolHandler " + url) { UseShellExecute = false })) == null) return;
-            throw a; // report the first (UseShellExecute) try -- its reason is the informative one
+            throw shellError; // report the first (UseShellExecute) try -- its reason is the informative one
         }
 
         // Runs the start on an STA thread with a bounded wait, so a shell
@@ -140,15 +140,15 @@ namespace BelneLix
 
                 // Open the browser before telling the caller the link is
                 // ready; without a ready callback a failed launch ends here.
-                Exception opened = null;
-                try { OpenBrowser(url); } catch (Exception x) { opened = x; }
-                if (ready == null && opened != null)
-                    throw new GoogleSignInException("Your web browser couldn't be opened for Google sign-in. Check that Windows has a default browser, then try again.", opened);
+                Exception openError = null;
+                try { OpenBrowser(url); } catch (Exception x) { openError = x; }
+                if (ready == null && openError != null)
+                    throw new GoogleSignInException("Your web browser couldn't be opened for Google sign-in. Check that Windows has a default browser, then try again.", openError);
 
                 // Published only after the launch attempt, and cleared again in the finally block.
                 lock (linkGate) link = url;
-                Noted("waiting for Google's answer on 127.0.0.1:" + port + (opened == null ? " (browser asked to open)" : " (browser didn't open - link offered)"));
-                if (ready != null) ready(url, opened);
+                Noted("waiting for Google's answer on 127.0.0.1:" + port + (openError == null ? " (browser asked to open)" : " (browser didn't open - link offered)"));
+                if (ready != null) ready(url, openError);
                 // Started after ready returns, so time spent inside ready isn't counted against
                 // timeoutMs.
                 var waited = System.Diagnostics.Stopwatch.StartNew();
@@ -213,9 +213,9 @@ namespace BelneLix
                 return null;
             }
             // Only the request line is read; the headers are never read.
-            string first_line = (char)first + ReadLine(stream);
+            string firstLine = (char)first + ReadLine(stream);
             string request = null;
-            string[] parts = first_line.Split(' ');
+            string[] parts = firstLine.Split(' ');
             if (parts.Length >= 2 && parts[0] == "GET") request = parts[1];
             string what = request == null ? "(not a GET)" : request.Split('?')[0];
             // Only the path reaches the trace, at most 60 characters, so code and state never
@@ -447,8 +447,7 @@ namespace BelneLix
             MoveLegacyFolders();
             // Command-line mode runs before the mutex is taken, so it works while the tray copy is
             // running.
-            bool cli = Cli.IsCli(args);
-            if (cli)
+            if (Cli.IsCli(args))
                 return Cli.Run(args);
 
             bool created;
@@ -472,9 +471,9 @@ namespace BelneLix
         }
 
         static bool LegacyCopyRunning() {
-            foreach (string base_ in new[] { "BelneLix" }) {
+            foreach (string name in new[] { "BelneLix" }) {
                 try {
-                    using (Mutex.OpenExisting(base_)) return true;
+                    using (Mutex.OpenExisting(name)) return true;
                 } catch (WaitHandleCannotBeOpenedException) {
                     // not there - try the next name
                 } catch (UnauthorizedAccessException) {

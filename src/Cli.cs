@@ -902,10 +902,10 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
                 if (err == null) show("server", "ok", s.ServerUrl + " answers like a Obdavik");
                 else show("server", "warn", err + " (build and run need the server; flash still works)");
             }
-            var keyless = false;
+            var hasKey = false;
             // "ok" exactly when the loaded settings hold a key.
-            try { keyless = s != null && s.Key != null; } catch (Exception) { }
-            show("device key", keyless ? "ok" : "warn", keyless ? "this desktop is registered" : "no key yet - the first server contact registers this desktop");
+            try { hasKey = s != null && s.Key != null; } catch (Exception) { }
+            show("device key", hasKey ? "ok" : "warn", hasKey ? "this desktop is registered" : "no key yet - the first server contact registers this desktop");
             var known = 0; var flashable = 0;
             List<BoardSpec> boardList;
             // Any failure here leaves both counts at 0, which reports the board list as "fail".
@@ -969,7 +969,7 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
             if (firmware.Length == 0) return Fail(cmd, "file_error", "\"" + cmd.What + "\" is empty.");
             // A name ending in lowercase ".bin" may be up to 16,000,000 bytes; anything else up to
             // 3,000,000. The match is case-sensitive.
-            var max = cmd.What != null && cmd.What.EndsWith(".bin") ? 16000000 : 3000000;
+            var max = cmd.What != null && cmd.What.EndsWith(".bin") ? FlashManager.MaxBytesBin : FlashManager.MaxBytes;
             if (firmware.Length > max)
                 return Fail(cmd, "file_too_large", "That file is too large to be firmware (" + firmware.Length + " bytes).");
             // No build document goes with a plain flash; only run passes one.
@@ -1173,9 +1173,9 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
         {
             // The external-tool adapter's own check runs first and its message is returned as is.
             // Other adapters go straight to the format checks.
-            var manager = FlashAdapters.For(board) as ExternalToolAdapter;
-            var phoneProblem = manager == null ? null : manager.FirmwareProblem(board, firmware);
-            if (phoneProblem != null) return phoneProblem;
+            var external = FlashAdapters.For(board) as ExternalToolAdapter;
+            var toolProblem = external == null ? null : external.FirmwareProblem(board, firmware);
+            if (toolProblem != null) return toolProblem;
             switch (board.Output)
             {
                 case "hex":
@@ -1380,11 +1380,11 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
             var json = cmd.Format == "json";
             Dictionary<string, string> files; string stem; string problem;
             if (!ReadSketch(cmd.What, out files, out stem, out problem)) return Fail(cmd, "file_error", problem);
-            var built = BoardSpecs.Get(cmd.Board);
+            var board = BoardSpecs.Get(cmd.Board);
             // BoardRx only checked the shape of the id; the lookup can still find nothing.
-            if (built == null) return Fail(cmd, "unknown_board", "This app doesn't know the board \"" + cmd.Board + "\" - \"boards\" lists the targets it can name.");
-            if (!json) Console.WriteLine("Building for " + built.Name + " on the server...");
-            var build = CallCompile(files, built);
+            if (board == null) return Fail(cmd, "unknown_board", "This app doesn't know the board \"" + cmd.Board + "\" - \"boards\" lists the targets it can name.");
+            if (!json) Console.WriteLine("Building for " + board.Name + " on the server...");
+            var build = CallCompile(files, board);
             if (!build.Ok) return BuildFailed(cmd, build);
             var format = build.Format;
             var firmware = build.Firmware;
@@ -1404,7 +1404,7 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
                 var done = new Dictionary<string, object>
                 {
                     { "status", "done" },
-                    { "board", new Dictionary<string, object> { { "id", built.Id }, { "name", built.Name } } },
+                    { "board", new Dictionary<string, object> { { "id", board.Id }, { "name", board.Name } } },
                     { "artifact", artifact },
                     { "seconds", doc.ContainsKey("seconds") ? doc["seconds"] : 0 }
                 };
@@ -1412,7 +1412,7 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
                 if (doc.ContainsKey("charged")) done["charged"] = doc["charged"];
                 return JsonOk("build", done);
             }
-            Console.WriteLine("Built " + firmware.Length + " bytes of " + format + " for " + built.Name + " in " + Val(doc, "seconds") + " s -> " + target);
+            Console.WriteLine("Built " + firmware.Length + " bytes of " + format + " for " + board.Name + " in " + Val(doc, "seconds") + " s -> " + target);
             return 0;
         }
 
@@ -1518,8 +1518,8 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
             Dictionary<string, string> files; string stem; string sketchProblem;
             if (!ReadSketch(cmd.What, out files, out stem, out sketchProblem))
                 return FailAt(cmd, "build", "file_error", sketchProblem);
-            var built = BoardSpecs.Get(cmd.Board);
-            if (built == null)
+            var board = BoardSpecs.Get(cmd.Board);
+            if (board == null)
                 return FailAt(cmd, "build", "unknown_board", "This app doesn't know the board \"" + cmd.Board + "\" - \"boards\" lists the targets it can name.");
 
             List<PcBoard> present;
@@ -1531,16 +1531,16 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
             if (device == null) return FailAt(cmd, "flash", "port_not_found", "Nothing is plugged into " + want + " on this computer. \"list\" shows what is plugged in.");
             // The port and the device's fit are checked before compiling, so a wrong port fails
             // before the build is spent.
-            if (!FlashManager.Fits(device, built))
-                return FailAt(cmd, "flash", "incompatible_board", "The device on " + device.Port + " was detected as " + device.Name + ", which can't take a " + built.Name + " build.");
+            if (!FlashManager.Fits(device, board))
+                return FailAt(cmd, "flash", "incompatible_board", "The device on " + device.Port + " was detected as " + device.Name + ", which can't take a " + board.Name + " build.");
 
-            if (!json) Console.WriteLine("Building for " + built.Name + " on the server...");
-            var build = CallCompile(files, built);
+            if (!json) Console.WriteLine("Building for " + board.Name + " on the server...");
+            var build = CallCompile(files, board);
             if (!build.Ok) return BuildFailed(cmd, build);
             // A server artifact that the local format check rejects is reported as a build-stage
             // failure, before any device is touched.
-            var doneProblem = CheckFirmware(built, build.Firmware);
-            if (doneProblem != null) return FailAt(cmd, "build", "invalid_firmware", doneProblem);
+            var firmwareProblem = CheckFirmware(board, build.Firmware);
+            if (firmwareProblem != null) return FailAt(cmd, "build", "invalid_firmware", firmwareProblem);
             // --out is optional for run. The file is saved before flashing, so it stays even if
             // the flash fails.
             if (cmd.Out != null)
@@ -1548,26 +1548,26 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
                 try { File.WriteAllBytes(cmd.Out, build.Firmware); }
                 catch (Exception e) { return FailAt(cmd, "build", "file_error", "The build worked but the firmware couldn't be saved to \"" + cmd.Out + "\": " + e.Message); }
             }
-            var buildDoc = new Dictionary<string, object>
+            var artifact = new Dictionary<string, object>
             {
                 { "format", build.Format }, { "bytes", build.Firmware.Length }, { "sha256", Sha256(build.Firmware) }
             };
-            if (cmd.Out != null) buildDoc["path"] = cmd.Out;
+            if (cmd.Out != null) artifact["path"] = cmd.Out;
             var doc = build.Doc;
-            var runDone = new Dictionary<string, object>
+            var buildDoc = new Dictionary<string, object>
             {
                 { "status", "done" },
-                { "artifact", buildDoc },
+                { "artifact", artifact },
                 { "seconds", doc != null && doc.ContainsKey("seconds") ? doc["seconds"] : 0 }
             };
-            if (doc != null && doc.ContainsKey("sizes")) runDone["sizes"] = doc["sizes"];
-            if (doc != null && doc.ContainsKey("charged")) runDone["charged"] = doc["charged"];
+            if (doc != null && doc.ContainsKey("sizes")) buildDoc["sizes"] = doc["sizes"];
+            if (doc != null && doc.ContainsKey("charged")) buildDoc["charged"] = doc["charged"];
             if (!json)
-                Console.WriteLine("Built " + build.Firmware.Length + " bytes of " + build.Format + " for " + built.Name + " in " + (doc != null ? Val(doc, "seconds") : "?") + " s.");
-            // The label is stem plus format, for example "blink.hex". runDone is attached as
+                Console.WriteLine("Built " + build.Firmware.Length + " bytes of " + build.Format + " for " + board.Name + " in " + (doc != null ? Val(doc, "seconds") : "?") + " s.");
+            // The label is stem plus format, for example "blink.hex". buildDoc is attached as
             // "build" in the flash output. Board and port are both set at this point, so
             // FlashBytes does no inferring.
-            return FlashBytes(cmd, build.Firmware, stem + "." + build.Format, runDone);
+            return FlashBytes(cmd, build.Firmware, stem + "." + build.Format, buildDoc);
         }
 
         static string Val(Dictionary<string, object> d, string key)
@@ -1684,8 +1684,7 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
                     "\" bootloader through the ArduinoISP programmer on " + port + ". Continue?") != true)
             { Console.WriteLine("Cancelled."); return 1; }
             Console.WriteLine("Contacting the server for the bootloader data...");
-            var settings = Settings.Load();
-            var link = new ServerLink(settings);
+            var link = new ServerLink(Settings.Load());
             link.Start();
             try
             {
@@ -1842,8 +1841,8 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
             // and the question is still asked.
             try
             {
-                string c0, m0;
-                var doc = OkDoc(AccountCaller(), out c0, out m0);
+                string code, message;
+                var doc = OkDoc(AccountCaller(), out code, out message);
                 var wallet = doc != null && doc.ContainsKey("wallet") ? doc["wallet"] as Dictionary<string, object> : null;
                 var free = wallet != null && wallet.ContainsKey("free") ? wallet["free"] as Dictionary<string, object> : null;
                 var prices = wallet != null && wallet.ContainsKey("prices") ? wallet["prices"] as Dictionary<string, object> : null;
@@ -1894,20 +1893,20 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
             // code is always "compile_error", with the server's errors attached as diagnostics.
             if (!doc.ContainsKey("success") || !Equals(true, doc["success"]))
             {
-                var serrors = doc.ContainsKey("errors") ? doc["errors"] as System.Collections.IList : null;
-                var smsg = doc.ContainsKey("message") && doc["message"] is string ? (string)doc["message"] : "The sketch did not build, so it was not simulated.";
+                var errors = doc.ContainsKey("errors") ? doc["errors"] as System.Collections.IList : null;
+                var message = doc.ContainsKey("message") && doc["message"] is string ? (string)doc["message"] : "The sketch did not build, so it was not simulated.";
                 if (cmd.Format == "json")
                 {
-                    var err = Err("compile_error", smsg);
-                    if (serrors != null && serrors.Count > 0) err["diagnostics"] = serrors;
+                    var err = Err("compile_error", message);
+                    if (errors != null && errors.Count > 0) err["diagnostics"] = errors;
                     Console.WriteLine(Envelope("simulate", false, null, err));
                     return 1;
                 }
-                Console.WriteLine(smsg + " (a simulation that doesn't build is refunded)");
-                if (serrors != null) foreach (var e in serrors.Cast<object>().Take(10))
+                Console.WriteLine(message + " (a simulation that doesn't build is refunded)");
+                if (errors != null) foreach (var d in errors.Cast<object>().Take(10))
                 {
-                    var d = e as Dictionary<string, object>;
-                    if (d != null) Console.WriteLine("  " + Val(d, "file") + ":" + Val(d, "line") + "  " + Val(d, "severity") + ": " + Val(d, "message"));
+                    var diag = d as Dictionary<string, object>;
+                    if (diag != null) Console.WriteLine("  " + Val(diag, "file") + ":" + Val(diag, "line") + "  " + Val(diag, "severity") + ": " + Val(diag, "message"));
                 }
                 return 1;
             }
@@ -2253,10 +2252,10 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
                 return 0;
             }
             Console.WriteLine(rows.Count + " example" + (rows.Count == 1 ? "" : "s") + " of " + cmd.Arg + " (on the build server):");
-            foreach (var ex in rows)
+            foreach (var example in rows)
             {
-                var files = (List<Dictionary<string, object>>)ex["files"];
-                Console.WriteLine("  " + Clip(Str(ex, "name"), 30).PadRight(32) +
+                var files = (List<Dictionary<string, object>>)example["files"];
+                Console.WriteLine("  " + Clip(Str(example, "name"), 30).PadRight(32) +
                     string.Join(", ", files.Select(f => Str(f, "name") + " " + Str(f, "bytes") + " B").ToArray()));
             }
             if (cmd.Out != null)
@@ -2304,11 +2303,11 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
                     // The example's sketch.ino is saved under the folder's name. For example,
                     // folder "Blink" gets "Blink.ino", which matches how ReadSketch picks the main
                     // .ino of a folder.
-                    var ext = kv.Key == "sketch.ino" ? inner + ".ino" : kv.Key;
+                    var fileName = kv.Key == "sketch.ino" ? inner + ".ino" : kv.Key;
                     // A name failing SafeFileRx or containing ".." is dropped silently. It is not
                     // counted in skipped.
-                    if (!SafeFileRx.IsMatch(ext) || ext.Contains("..")) continue;
-                    var target = Path.GetFullPath(Path.Combine(folder, ext));
+                    if (!SafeFileRx.IsMatch(fileName) || fileName.Contains("..")) continue;
+                    var target = Path.GetFullPath(Path.Combine(folder, fileName));
                     // Only paths that resolve inside the example's own folder are planned.
                     if (target.StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         planned.Add(new KeyValuePair<string, string>(target, kv.Value));
@@ -2384,9 +2383,9 @@ Exit codes: 0 done, 1 failed, 2 bad command line. No command opens the window.")
             row("Week", "week");
             if (free != null)
             {
-                var fb = free.ContainsKey("builds") ? free["builds"] as Dictionary<string, object> : null;
-                var fa = free.ContainsKey("ai") ? free["ai"] as Dictionary<string, object> : null;
-                Console.WriteLine("Free today: builds " + Str(fb, "used") + "/" + Str(fb, "limit") + ", AI answers " + Str(fa, "used") + "/" + Str(fa, "limit"));
+                var freeBuilds = free.ContainsKey("builds") ? free["builds"] as Dictionary<string, object> : null;
+                var freeAi = free.ContainsKey("ai") ? free["ai"] as Dictionary<string, object> : null;
+                Console.WriteLine("Free today: builds " + Str(freeBuilds, "used") + "/" + Str(freeBuilds, "limit") + ", AI answers " + Str(freeAi, "used") + "/" + Str(freeAi, "limit"));
             }
             if (prices != null)
                 Console.WriteLine("Past the free use: a build costs " + Str(prices, "build") + " coin(s), an AI answer about " + Str(prices, "ai") + ".");

@@ -210,7 +210,7 @@ namespace BelneLix
             serialLine.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; SendLine(); } };
             serialPage.Controls.AddRange(new Control[] { serialPort, baud, dtr, rts, serialOpen, serialClose, serialState, serialOut, serialLine, serialSend });
 
-            var set = new TabPage("Settings");
+            var settingsPage = new TabPage("Settings");
             var urlLabel = new Label { Text = "Server address", ForeColor = Dim };
             urlLabel.SetBounds(16, 12, 300, 22);
             serverUrl.SetBounds(16, 36, 560, 26);
@@ -234,11 +234,11 @@ namespace BelneLix
             saveTools.Click += (s, e) => SaveTools();
             plainSerial.CheckedChanged += (s, e) => { settings.PlainSerial = plainSerial.Checked; settings.Save(); };
             crashReports.CheckedChanged += (s, e) => { settings.SendCrashReports = crashReports.Checked; settings.Save(); };
-            set.Controls.AddRange(new Control[] { urlLabel, serverUrl, testServer, changeServer, serverTest, toolLabel, toolPaths, saveTools, plainSerial, crashReports });
+            settingsPage.Controls.AddRange(new Control[] { urlLabel, serverUrl, testServer, changeServer, serverTest, toolLabel, toolPaths, saveTools, plainSerial, crashReports });
 
             // The crash dialog may have answered since the page was built.
             tabs.SelectedIndexChanged += (s, e) => crashReports.Checked = settings.SendCrashReports == true;
-            foreach (var page in new[] { home, phonesPage, ispPage, serialPage, set })
+            foreach (var page in new[] { home, phonesPage, ispPage, serialPage, settingsPage })
             {
                 page.BackColor = Back;
                 page.ForeColor = Fore;

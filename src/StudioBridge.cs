@@ -58,8 +58,8 @@ namespace BelneLix
         {
             this.post = post;
             this.serial = serial;
-            serial.LocalData += (sink, port, data) => { if (sink == "studio") Post("serialData", null, "port", port, "data", Convert.ToBase64String(data)); };
-            serial.LocalState += (sink, port, open, message) => { if (sink == "studio") Post("serialState", null, "port", port, "open", open, "message", message); };
+            serial.LocalData += (sink, port, data) => { if (sink == SerialBridge.Studio) Post("serialData", null, "port", port, "data", Convert.ToBase64String(data)); };
+            serial.LocalState += (sink, port, open, message) => { if (sink == SerialBridge.Studio) Post("serialState", null, "port", port, "open", open, "message", message); };
         }
 
         // The linked state and the page switches AdminState names.
@@ -137,14 +137,14 @@ namespace BelneLix
                     var p = picked;
                     if (p == null || !p.Port.Equals(Str(m, "port"), StringComparison.OrdinalIgnoreCase))
                         Post("serialState", null, "port", Str(m, "port"), "open", false, "message", "Choose that board with Connect first.");
-                    else serial.LocalOpen("studio", m);
+                    else serial.LocalOpen(SerialBridge.Studio, m);
                     break;
-                case "serialSet": serial.LocalSet("studio", m); break;
+                case "serialSet": serial.LocalSet(SerialBridge.Studio, m); break;
                 case "serialSend":
-                    string trouble = serial.LocalSend("studio", Str(m, "port"), Convert.FromBase64String(Str(m, "data") ?? ""));
+                    string trouble = serial.LocalSend(SerialBridge.Studio, Str(m, "port"), Convert.FromBase64String(Str(m, "data") ?? ""));
                     if (trouble != null) Post("serialState", null, "port", Str(m, "port"), "open", true, "message", trouble);
                     break;
-                case "serialClose": serial.LocalClose("studio", Str(m, "port")); break;
+                case "serialClose": serial.LocalClose(SerialBridge.Studio, Str(m, "port")); break;
                 case "image":
                     Work(type, id, () =>
                     {
@@ -186,12 +186,12 @@ namespace BelneLix
             stopSignIn = true;
             var d = download;
             if (d != null) d.Abort();
-            serial.DropLocal("studio");
+            serial.DropLocal(SerialBridge.Studio);
             WifiBoards.Clear();
             picked = null;
         }
 
-        // ---- S2: the project folder ----
+        // ---- the project folder ----
 
         List<string> Recent()
         {
@@ -236,7 +236,7 @@ namespace BelneLix
             return null;
         }
 
-        // ---- S4: upload to the chosen board ----
+        // ---- upload to the chosen board ----
 
         void Upload(object id, Dictionary<string, object> m)
         {
@@ -289,7 +289,7 @@ namespace BelneLix
             }
         }
 
-        // ---- S8: Google sign-in, finished on the server ----
+        // ---- Google sign-in, finished on the server ----
 
         void SignIn(object id, string clientId)
         {

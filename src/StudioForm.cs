@@ -220,7 +220,7 @@ namespace BelneLix
             try { text = json.Serialize(m); } catch { return; }
             try
             {
-                MethodInvoker m2 = () =>
+                MethodInvoker send = () =>
                 {
                     // This is checked again here because the window may have closed between
                     // queuing and running.
@@ -228,8 +228,8 @@ namespace BelneLix
                 };
                 // BeginInvoke doesn't wait, so a worker thread posting a message is never held up
                 // by the UI thread.
-                if (InvokeRequired) BeginInvoke(m2);
-                else m2();
+                if (InvokeRequired) BeginInvoke(send);
+                else send();
             }
             catch { }   // mid-close: the page no longer exists
         }

@@ -28,11 +28,11 @@ namespace BelneLix
             // prefix test catches whatever gets past those. For example, "bin/a.dll" maps to
             // root\bin\a.dll, while "a/../x" gives null.
             if (string.IsNullOrEmpty(entryName)) return null;
-            string e = entryName.Replace('\\', '/');
-            if (e.StartsWith("/") || e.Contains(":") || e.Contains("\0")) return null;
-            foreach (var part in e.Split('/'))
+            string name = entryName.Replace('\\', '/');
+            if (name.StartsWith("/") || name.Contains(":") || name.Contains("\0")) return null;
+            foreach (var part in name.Split('/'))
                 if (part == "..") return null;
-            string full = Path.GetFullPath(Path.Combine(root, e.Replace('/', Path.DirectorySeparatorChar)));
+            string full = Path.GetFullPath(Path.Combine(root, name.Replace('/', Path.DirectorySeparatorChar)));
             // The trailing separator stops a sibling such as "stage2" from passing as being under
             // "stage". The comparison ignores case, as Windows paths do.
             string rootFull = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
@@ -278,14 +278,14 @@ namespace BelneLix
 
         public bool LaunchScript()
         {
-            string s;
-            lock (gate) s = phase == Phase.Ready ? scriptPath : null;
+            string script;
+            lock (gate) script = phase == Phase.Ready ? scriptPath : null;
             // Launches only once Ready and only if the script is still on disk. Otherwise it
             // returns false without changing state.
-            if (s == null || !File.Exists(s)) return false;
+            if (script == null || !File.Exists(script)) return false;
             try
             {
-                Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + s + "\"")
+                Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + script + "\"")
                 { UseShellExecute = false, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
                 return true;
             }

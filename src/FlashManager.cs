@@ -280,7 +280,7 @@ namespace BelneLix {
             return new FlashRequest {
                 Id = id, PhoneId = phoneId, PhoneName = phoneName,
                 Board = board, Port = port, Firmware = bytes,
-                Project = Clip(Str(m, "project"), ConfirmSeconds)
+                Project = Clip(Str(m, "project"), 60)
             };
         }
 
@@ -362,11 +362,11 @@ namespace BelneLix {
             var now = Clock.Now;
             // Progress arrives many times a second. Report a percentage when it
             // moves, and after a pause or at the end - never on every block.
-            bool send = pct != req.LastSentPercent
+            bool shouldSend = pct != req.LastSentPercent
                 && (now - req.LastSentAt >= 150 || p.Stage == FlashStage.Done || p.Done >= p.Total);
             // Stored every time, so Snapshot is current even when nothing goes to the phone.
             lock (gate) { req.Percent = pct; req.Message = Describe(p); }
-            if (!send) return;
+            if (!shouldSend) return;
             req.LastSentPercent = pct; req.LastSentAt = now;
             this.Send(req, null);
         }

@@ -225,7 +225,7 @@ namespace BelneLix
         Update(j, "done", 100, "The " + (j.Name ?? j.Board) + " bootloader is on the chip (fuses set).");
         log("This PC", what, true, (int)(Clock.Now - startedMs), null);
       }
-      catch (UploadException retryEx) { Fail(j, what, startedMs, retryEx.Message); }
+      catch (UploadException ex) { Fail(j, what, startedMs, ex.Message); }
       catch (Exception ex) { Fail(j, what, startedMs, "The burn stopped unexpectedly: " + ex.Message); }
     }
 
@@ -298,8 +298,8 @@ namespace BelneLix
         progress(new IspProgress(IspStage.Writing, 0, 1));
         List<string> roms = Uf2Flasher.FindDrives();
         if (roms.Count == 0) throw new UploadException("Hold BOOTSEL and plug the board in - its RPI-RP2 drive didn't show up.");
-        byte[] uf2 = HexToUf2(Str(data, "hex"), 0xE48BFF56);
-        Uf2.Validate(uf2, 0xE48BFF56);
+        byte[] uf2 = HexToUf2(Str(data, "hex"), Uf2.FamilyRp2040);
+        Uf2.Validate(uf2, Uf2.FamilyRp2040);
         new Uf2Flasher().Upload(uf2, roms[0], null);
         break;
 
@@ -363,7 +363,7 @@ namespace BelneLix
   private static byte[] HexToBin(string hex)
   {
     var records = new List<KeyValuePair<uint, byte[]>>();
-    uint ub = 0;
+    uint upperBase = 0;
     uint lo = uint.MaxValue;
     foreach (string line in hex.Split('\n'))
     {
@@ -372,9 +372,9 @@ namespace BelneLix
       int n = Convert.ToInt32(ln.Substring(1, 2), 16);
       int type = Convert.ToInt32(ln.Substring(7, 2), 16);
       if (type == 1) break;
-      if (type == 4) { ub = (uint)(Convert.ToInt32(ln.Substring(9, 4), 16) << 16); continue; }
+      if (type == 4) { upperBase = (uint)(Convert.ToInt32(ln.Substring(9, 4), 16) << 16); continue; }
       if (type != 0) continue;
-      uint addr = ub + (uint)Convert.ToInt32(ln.Substring(3, 4), 16);
+      uint addr = upperBase + (uint)Convert.ToInt32(ln.Substring(3, 4), 16);
       var data = new byte[n];
       for (int i = 0; i < n; i++) data[i] = (byte)Convert.ToInt32(ln.Substring(9 + i * 2, 2), 16);
       records.Add(new KeyValuePair<uint, byte[]>(addr, data));
@@ -392,7 +392,7 @@ namespace BelneLix
   private static byte[] HexToUf2(string hex, uint family)
   {
     var records = new List<KeyValuePair<uint, byte[]>>();
-    uint ub = 0;
+    uint upperBase = 0;
     foreach (string line in hex.Split('\n'))
     {
       string ln = line.Trim();
@@ -400,9 +400,9 @@ namespace BelneLix
       int n = Convert.ToInt32(ln.Substring(1, 2), 16);
       int type = Convert.ToInt32(ln.Substring(7, 2), 16);
       if (type == 1) break;
-      if (type == 4) { ub = (uint)(Convert.ToInt32(ln.Substring(9, 4), 16) << 16); continue; }
+      if (type == 4) { upperBase = (uint)(Convert.ToInt32(ln.Substring(9, 4), 16) << 16); continue; }
       if (type != 0) continue;
-      uint addr = ub + (uint)Convert.ToInt32(ln.Substring(3, 4), 16);
+      uint addr = upperBase + (uint)Convert.ToInt32(ln.Substring(3, 4), 16);
       var data = new byte[n];
       for (int i = 0; i < n; i++) data[i] = (byte)Convert.ToInt32(ln.Substring(9 + i * 2, 2), 16);
       records.Add(new KeyValuePair<uint, byte[]>(addr, data));
@@ -410,27 +410,27 @@ namespace BelneLix
     if (records.Count == 0) throw new UploadException("The loader image is empty.");
     int total = 0;
     foreach (var r in records) total += (r.Value.Length + 255) / 256;
-    var outs = new byte[total * 512];
+    var uf2 = new byte[total * Uf2.BlockSize];
     int idx = 0;
     foreach (var r in records)
       for (int off = 0; off < r.Value.Length; off += 256)
       {
-        int o = idx * 512;
+        int o = idx * Uf2.BlockSize;
         int n = Math.Min(256, r.Value.Length - off);
-        BitConverter.GetBytes(0x0A324655u).CopyTo(outs, o + 0);
-        BitConverter.GetBytes(0x9E5D5157u).CopyTo(outs, o + 4);
-        BitConverter.GetBytes(0x00002000u).CopyTo(outs, o + 8);
-        BitConverter.GetBytes(r.Key + (uint)off).CopyTo(outs, o + 12);
-        BitConverter.GetBytes(256u).CopyTo(outs, o + 16);
-        BitConverter.GetBytes((uint)idx).CopyTo(outs, o + 20);
-        BitConverter.GetBytes((uint)total).CopyTo(outs, o + 24);
-        BitConverter.GetBytes(family).CopyTo(outs, o + 28);
-        Array.Copy(r.Value, off, outs, o + 32, n);
-        for (int k = n; k < 256; k++) outs[o + 32 + k] = 0xFF;
-        BitConverter.GetBytes(0x0AB16F30u).CopyTo(outs, o + 508);
+        BitConverter.GetBytes(Uf2.MagicStart0).CopyTo(uf2, o + 0);
+        BitConverter.GetBytes(Uf2.MagicStart1).CopyTo(uf2, o + 4);
+        BitConverter.GetBytes(Uf2.FlagFamilyId).CopyTo(uf2, o + 8);
+        BitConverter.GetBytes(r.Key + (uint)off).CopyTo(uf2, o + 12);
+        BitConverter.GetBytes(256u).CopyTo(uf2, o + 16);
+        BitConverter.GetBytes((uint)idx).CopyTo(uf2, o + 20);
+        BitConverter.GetBytes((uint)total).CopyTo(uf2, o + 24);
+        BitConverter.GetBytes(family).CopyTo(uf2, o + 28);
+        Array.Copy(r.Value, off, uf2, o + 32, n);
+        for (int k = n; k < 256; k++) uf2[o + 32 + k] = 0xFF;
+        BitConverter.GetBytes(Uf2.MagicEnd).CopyTo(uf2, o + 508);
         idx++;
       }
-    return outs;
+    return uf2;
   }
 
   private static string BossacExe()
@@ -492,7 +492,7 @@ namespace BelneLix
         if (chip == null) throw new UploadException("The " + (Str(data, "name") ?? "picked board") + "'s chip (" + Str(data, "chipName") + ") isn't one this app can burn a bootloader onto.");
         IspFuses fuses = FusesOf(data);
 
-        using (var link = new PortLink(port, 19200))
+        using (var link = new PortLink(port, StkIsp.Baud))
         {
           return new StkIsp(new TraceLink(link, trace)).Burn(chip,
             Str(data, "hex"), Str(data, "sha256"), Num(data, "start"), Num(data, "end"), fuses, progress);
@@ -518,10 +518,10 @@ namespace BelneLix
       object v = d.ContainsKey(key) ? d[key] : null;
       if (v == null) throw new UploadException("The server sent no " + key + " value.");
       string s = Convert.ToString(v);
-      int out_;
-      if (!int.TryParse(s, NumberStyles.HexNumber, null, out out_))
+      int value;
+      if (!int.TryParse(s, NumberStyles.HexNumber, null, out value))
         throw new UploadException("The server's " + key + " value isn't readable.");
-      return out_;
+      return value;
     }
 
     // Named by date, time and port, so a report can say exactly which

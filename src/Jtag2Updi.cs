@@ -124,29 +124,29 @@ namespace BelneLix
             ChipErase();
 
             // Write the flash a page at a time.
-            int page = chip.FlashPage;
+            int pageSize = chip.FlashPage;
             // Rounds up: a 300-byte sketch with 128-byte pages needs 3 pages, and the last one is
             // padded. An empty image writes and verifies nothing.
-            int pages = (image.Size + page - 1) / page;
+            int pages = (image.Size + pageSize - 1) / pageSize;
             for (int p = 0; p < pages; p++)
             {
                 // Page 2 lands at 0x4000 + 256 = 0x4100.
-                WriteMemory(MTYPE_FLASH, chip.FlashBase + p * page, PageOf(image, p),
+                WriteMemory(MTYPE_FLASH, chip.FlashBase + p * pageSize, PageOf(image, p),
                     "writing page " + (p + 1) + " of " + pages);
                 onProgress(new FlashProgress(FlashStage.Writing, p + 1, pages));
             }
 
             for (int p = 0; p < pages; p++)
             {
-                byte[] want2 = PageOf(image, p);
-                byte[] got = ReadMemory(chip.FlashBase + p * page, page, MTYPE_FLASH,
+                byte[] expected = PageOf(image, p);
+                byte[] got = ReadMemory(chip.FlashBase + p * pageSize, pageSize, MTYPE_FLASH,
                     "verifying page " + (p + 1) + " of " + pages);
                 // Whole pages are compared, padding included. The reported address is an offset
                 // from FlashBase, not the chip address.
-                for (int i = 0; i < page; i++)
-                    if (got[i] != want2[i])
+                for (int i = 0; i < pageSize; i++)
+                    if (got[i] != expected[i])
                         throw new UploadException("Verification failed at address 0x" +
-                            (p * page + i).ToString("X4") + " - try uploading again.");
+                            (p * pageSize + i).ToString("X4") + " - try uploading again.");
                 onProgress(new FlashProgress(FlashStage.Verifying, p + 1, pages));
             }
 
@@ -232,12 +232,12 @@ namespace BelneLix
                 case RSP_ILLEGAL_MCU_STATE:
                     // A reply with no status byte counts as 0 and gets the generic message. Bit 0
                     // set is reported as a locked chip.
-                    int s = r.Length > 1 ? r[1] : 0;
-                    if ((s & 1) != 0)
+                    int status = r.Length > 1 ? r[1] : 0;
+                    if ((status & 1) != 0)
                         throw new UploadException("The chip is locked, so it can't be " +
                             "programmed until it is erased with a UPDI programmer.");
                     throw new UploadException("The chip is in an unexpected state (0x" +
-                        s.ToString("X2") + "). Unplug the board and try again.");
+                        status.ToString("X2") + "). Unplug the board and try again.");
                 default: throw Refused(r, "entering programming mode");
             }
         }
@@ -246,9 +246,9 @@ namespace BelneLix
         {
             // Bytes 1-5 stay zero, so byte 1 equals XMEGA_ERASE_CHIP. The 10 s timeout gives the
             // erase time to finish.
-            var b = new byte[6];
-            b[0] = CMND_XMEGA_ERASE;
-            Command(b, "erasing the chip", 10000);
+            var body = new byte[6];
+            body[0] = CMND_XMEGA_ERASE;
+            Command(body, "erasing the chip", 10000);
         }
 
         void WriteMemory(byte memtype, int address, byte[] data, string what)
@@ -371,9 +371,9 @@ namespace BelneLix
         {
             // Frame layout: start byte, sequence (2 bytes), body length (4 bytes), token, body,
             // CRC (2 bytes), all little-endian. A one-byte body makes an 11-byte frame.
-            var low = Concat(new[] { (byte)seq, (byte)(seq >> 8) }, Le32(body.Length));
-            int crc = Crc16(Concat(new[] { MESSAGE_START }, low, new[] { TOKEN }, body));
-            return Concat(new[] { MESSAGE_START }, low, new[] { TOKEN }, body,
+            var head = Concat(new[] { (byte)seq, (byte)(seq >> 8) }, Le32(body.Length));
+            int crc = Crc16(Concat(new[] { MESSAGE_START }, head, new[] { TOKEN }, body));
+            return Concat(new[] { MESSAGE_START }, head, new[] { TOKEN }, body,
                 new[] { (byte)crc, (byte)(crc >> 8) });
         }
 

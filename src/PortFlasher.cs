@@ -158,10 +158,10 @@ namespace BelneLix
             Thread.Sleep(1200);
             // Wait for the board to show up again: on the same port, or failing
             // that on any port with the same USB id.
-            string mark = null;
+            string reappearedPort = null;
             // Allows 8 seconds, polling every 250ms, for the board to reappear.
             long deadline = Clock.Now + 8000;
-            while (mark == null && Clock.Now < deadline)
+            while (reappearedPort == null && Clock.Now < deadline)
             {
                 List<PcBoard> boards;
                 try { boards = BoardWatcher.Query(); }
@@ -171,19 +171,19 @@ namespace BelneLix
                 PcBoard moved = boards.Find(b => b.Port == port) ??
                     (current != null
                         ? boards.Find(b => b.Vid == current.Vid && b.Pid == current.Pid) : null);
-                if (moved != null) mark = moved.Port;
+                if (moved != null) reappearedPort = moved.Port;
                 else Thread.Sleep(250);
             }
-            if (mark == null)
+            if (reappearedPort == null)
                 throw new UploadException("The board didn't come back after the reset. Unplug it, plug it back in, and upload again.");
             PortLink link = null; UploadException last = null;
             for (int i = 0; i < 8 && link == null; i++)
             {
                 Thread.Sleep(250);
-                try { link = new PortLink(mark, 115200); }
+                try { link = new PortLink(reappearedPort, Jtag2Updi.Baud); }
                 catch (UploadException ex) { last = ex; }
             }
-            if (link == null) throw last ?? new UploadException("Can't open " + mark + " after the reset.");
+            if (link == null) throw last ?? new UploadException("Can't open " + reappearedPort + " after the reset.");
             using (link) return Flasher.Run(board, firmware, Use(link, trace), onProgress);
         }
 
@@ -206,13 +206,13 @@ namespace BelneLix
             // (bootloader).
             bool alreadyBootloader = pidValue >= 0 && (pidValue & 0x8000) == 0;
             // A board already in its bootloader is opened on its own port.
-            string mark = alreadyBootloader ? port : null;
+            string bootloaderPort = alreadyBootloader ? port : null;
 
             if (!alreadyBootloader)
             {
                 Touch1200(port);
                 long deadline = Clock.Now + 8000;
-                while (mark == null && Clock.Now < deadline)
+                while (bootloaderPort == null && Clock.Now < deadline)
                 {
                     // Sleeping at the top means a failed query that hits continue still waits
                     // 250ms before retrying.
@@ -227,10 +227,10 @@ namespace BelneLix
                         PcBoard before = boards.Find(x => x.Port == b.Port);
                         // Compared against the snapshot taken before the touch. The first port in
                         // query order that is new or has a different PID wins.
-                        if (before == null || before.Pid != b.Pid) { mark = b.Port; break; }
+                        if (before == null || before.Pid != b.Pid) { bootloaderPort = b.Port; break; }
                     }
                 }
-                if (mark == null)
+                if (bootloaderPort == null)
                     throw new UploadException("The board didn't restart into its bootloader. Press its reset button twice quickly, then upload again within 8 seconds.");
             }
             PortLink link = null; UploadException last = null;
@@ -239,10 +239,10 @@ namespace BelneLix
                 // Up to 8 attempts, waiting 100ms or 400ms before each: at most 0.8s or 3.2s of
                 // sleeping in total.
                 Thread.Sleep(alreadyBootloader ? 100 : 400);
-                try { link = new PortLink(mark, board.UploadBaud); }
+                try { link = new PortLink(bootloaderPort, board.UploadBaud); }
                 catch (UploadException ex) { last = ex; }
             }
-            if (link == null) throw last ?? new UploadException("Can't open the bootloader's port " + mark + ".");
+            if (link == null) throw last ?? new UploadException("Can't open the bootloader's port " + bootloaderPort + ".");
             using (link) return Flasher.Run(board, firmware, Use(link, trace), onProgress);
         }
 

@@ -114,7 +114,7 @@ namespace BelneLix
             return args;
         }
 
-        private static bool Is(PcBoard p, string vid, string[] pids)
+        private static bool Matches(PcBoard p, string vid, string[] pids)
         {
             // VID and PID are compared case-insensitively. A null device never matches.
             return p != null
@@ -144,12 +144,12 @@ namespace BelneLix
             if (picked == null)
                 throw new ToolRefusal("port_not_found", "Nothing is plugged into " + port + " any more.");
             // A board already in its bootloader is used as it is, with no touch.
-            var already = Is(picked, t.Vid, t.BootPids);
+            var inBootloader = Matches(picked, t.Vid, t.BootPids);
             // Anything not showing this target's VID with a boot or sketch PID is refused, even a
             // board with the same VID.
-            if (!already && !Is(picked, t.Vid, t.SketchPids))
+            if (!inBootloader && !Matches(picked, t.Vid, t.SketchPids))
                 throw new ToolRefusal("wrong_device", "The device on " + port + " isn't an " + t.Name + " (it is " + (picked.Vid ?? "?") + ":" + (picked.Pid ?? "?") + "). Its bootloader looks the same to bossac as other boards', so the port has to be right. Pick the " + t.Name + "'s port.");
-            if (already)
+            if (inBootloader)
                 return port;
             try { Touch(port); }
             catch (UploadException e) { throw new ToolRefusal("port_busy", e.Message); }
@@ -167,8 +167,8 @@ namespace BelneLix
                 // A port counts as new if it now shows a boot PID and did not show one under the
                 // same name before the touch. A bootloader reusing the sketch's port name still
                 // counts.
-                Func<PcBoard, bool> boot = p => Is(p, t.Vid, t.BootPids)
-                    && !before.Any(x => string.Equals(x.Port, p.Port, StringComparison.OrdinalIgnoreCase) && Is(x, t.Vid, t.BootPids));
+                Func<PcBoard, bool> boot = p => Matches(p, t.Vid, t.BootPids)
+                    && !before.Any(x => string.Equals(x.Port, p.Port, StringComparison.OrdinalIgnoreCase) && Matches(x, t.Vid, t.BootPids));
                 var fresh = now.Where(boot).ToList();
                 // Two new bootloaders are refused rather than guessed between, since bossac can't
                 // tell them apart.
@@ -179,10 +179,10 @@ namespace BelneLix
                     // Let the new port settle before bossac opens it.
                     Sleep(1000);
                     // the chosen port must still be on the air after settling - a cable can drop in between
-                    var now2 = ListPorts();
+                    var afterSettle = ListPorts();
                     // If the port vanished while settling, polling continues rather than failing
                     // at once.
-                    if (now2.Any(p => string.Equals(p.Port, fresh[0].Port, StringComparison.OrdinalIgnoreCase) && Is(p, t.Vid, t.BootPids)))
+                    if (afterSettle.Any(p => string.Equals(p.Port, fresh[0].Port, StringComparison.OrdinalIgnoreCase) && Matches(p, t.Vid, t.BootPids)))
                         return fresh[0].Port;
                 }
                 Sleep(250);

@@ -78,10 +78,10 @@ namespace BelneLix
         }
 
         /// <summary>The image span and RAM the firmware check holds an RA4M1 sketch to.</summary>
-        public const int ImageStart = 16384;
-        public const int FlashEnd = 262144;
-        public const uint RamStart = 536870912u;
-        public const uint RamEnd = 536903680u;
+        public const int ImageStart = 0x4000;
+        public const int FlashEnd = 0x40000;
+        public const uint RamStart = 0x20000000;
+        public const uint RamEnd = 0x20008000;
 
         protected override string ValidateFirmware(BoardSpec board, byte[] firmware)
         {
@@ -116,7 +116,7 @@ namespace BelneLix
             // Only the composite device row (no MI_) is counted, so a board's interfaces don't
             // count as extra boards. Runtime and DFU PIDs both count, so one board in each mode
             // makes two.
-            var ours = entities.Select(e => new { E = e, Id = Parse(e.DeviceId) })
+            var ours = entities.Select(e => new { Entity = e, Id = Parse(e.DeviceId) })
                 .Where(x => x.Id != null && x.Id.Mi == null && x.Id.Vid == t.Vid && (x.Id.Pid == t.RuntimePid || x.Id.Pid == t.DfuPid)).ToList();
             if (ours.Count == 0)
                 throw new ToolRefusal("device_not_found", "No " + t.Name + " is plugged in. Plug it in; if it still isn't found, double-press its RESET button to start the bootloader.");
@@ -124,11 +124,11 @@ namespace BelneLix
             if (ours.Count > 1)
                 throw new ToolRefusal("ambiguous_device", ours.Count + " boards that dfu-util can't tell apart are plugged in (" + t.Name + ", in sketch or bootloader mode). Unplug all but the one to flash.");
             var onBus = ours[0];
-            var bootloader = onBus.Id.Pid == t.DfuPid;
+            var inBootloader = onBus.Id.Pid == t.DfuPid;
 
             // When a port was picked and the board runs its sketch, that port must belong to
             // the board being targeted, or dfu-util could flash a board the user didn't pick.
-            if (port != null && !bootloader)
+            if (port != null && !inBootloader)
             {
                 PcBoard serialBoard = null;
                 // A listing failure leaves serialBoard null and is reported as port_not_found.
@@ -141,7 +141,7 @@ namespace BelneLix
             }
 
             // Running its sketch, the board offers its DFU runtime on interface MI_02.
-            var iface = bootloader ? onBus.E : entities.FirstOrDefault(e => { var id = Parse(e.DeviceId); return id != null && id.Vid == t.Vid && id.Pid == t.RuntimePid && id.Mi == "02"; });
+            var iface = inBootloader ? onBus.Entity : entities.FirstOrDefault(e => { var id = Parse(e.DeviceId); return id != null && id.Vid == t.Vid && id.Pid == t.RuntimePid && id.Mi == "02"; });
             if (iface == null)
                 throw new ToolRefusal("dfu_interface_missing", "The " + t.Name + "'s sketch doesn't offer the DFU interface the upload uses. Double-press its RESET button to start the bootloader, then flash again.");
             // WinUSB is matched case-insensitively. A nonzero error code refuses even when WinUSB

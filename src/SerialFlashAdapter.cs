@@ -9,7 +9,7 @@ namespace BelneLix
     // that flashes it - Flasher over a typed link, PortFlasher over a port.
     public class SerialFlashAdapter : ITargetAdapter
     {
-        private const string Version1 = "1.3.0";
+        private const string AdapterVersion = "1.3.0";
 
         // The protocols this adapter can carry - the ESP families, AVR
         // bootloaders, the UF2 / BOSSA boot modes and jtag2updi.
@@ -19,7 +19,7 @@ namespace BelneLix
         };
 
         public string AdapterId { get { return "serial-flash"; } }
-        public string Version { get { return Version1; } }
+        public string Version { get { return AdapterVersion; } }
         /// <summary>
         /// A copy is handed out so a caller can't change the shared list that CanFlash checks
         /// against.

@@ -31,7 +31,7 @@ namespace BelneLix
     {
         public string Name;
         public string Status;                                      // ok | missing | misconfigured | incompatible | unusable
-        public string Code;                                        // stable, for the Saída
+        public string Code;                                        // stable, for the output
         public string Message;                                     // user-facing: says what to do
         public string Path;                                        // the executable found, if any
         public string Source;                                      // configured | arduino15

@@ -141,19 +141,19 @@ namespace BelneLix
             // Within a group, every block must claim the group's size as its count, and its
             // numbers must be 0..count-1 with each used once. For example, three blocks must be
             // numbered 0, 1, 2 with count 3. Absolute blocks left out above are not checked here.
-            foreach (var ours in byFamily.Values)
+            foreach (var group in byFamily.Values)
             {
-                var seen = new bool[ours.Count];
-                foreach (var at in ours)
+                var seen = new bool[group.Count];
+                foreach (var at in group)
                 {
                     uint number = U32(data, at + 20);
                     uint count = U32(data, at + 24);
-                    if (count != (uint)ours.Count)
+                    if (count != group.Count)
                         throw new UploadException(
                             "The firmware file is damaged: it says it has " + count +
-                            " blocks but has " + ours.Count + ".");
+                            " blocks but has " + group.Count + ".");
                     // The range test comes first, so seen is never indexed out of bounds.
-                    if (number >= ours.Count || seen[number])
+                    if (number >= group.Count || seen[number])
                         throw new UploadException("The firmware file is damaged: the block numbers are wrong.");
                     seen[number] = true;
                 }

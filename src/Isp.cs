@@ -222,7 +222,7 @@ namespace BelneLix
                 Command(setParams, "setting up the programmer");
                 Command(new byte[] { 0x45, 0x01, 0x01, 0x01, 0x01, 0x01, EOP }, "setting up the programmer");
                 onProgress(new IspProgress(IspStage.Entering, 0, 1));
-                Command(new byte[] { 0x50, EOP }, "putting the target into programming mode");
+                Command(new byte[] { Stk500v1.STK_ENTER_PROGMODE, EOP }, "putting the target into programming mode");
 
                 string signature = ReadSignature();
                 // Checked before the chip comparison, so a wiring problem gets its own message
@@ -289,7 +289,7 @@ namespace BelneLix
                     LoadAddress(address / 2);
                     // Four header bytes, one page of data, then EOP.
                     byte[] frame = new byte[5 + pageBytes];
-                    frame[0] = 0x64;           // STK_PROG_PAGE
+                    frame[0] = Stk500v1.STK_PROG_PAGE;
                     frame[1] = (byte)(pageBytes >> 8);
                     frame[2] = (byte)pageBytes;
                     frame[3] = (byte)'F';
@@ -303,7 +303,7 @@ namespace BelneLix
                 {
                     int address = page * pageBytes;
                     LoadAddress(address / 2);
-                    link.Write(new byte[] { 0x74, (byte)(pageBytes >> 8), (byte)pageBytes, (byte)'F', EOP });
+                    link.Write(new byte[] { Stk500v1.STK_READ_PAGE, (byte)(pageBytes >> 8), (byte)pageBytes, (byte)'F', EOP });
                     Expect(INSYNC, "reading back flash page " + (page - firstPage + 1), 800);
                     byte[] got = link.ReadExactly(pageBytes, 1500, "reading back flash page " + (page - firstPage + 1));
                     Expect(OK, "reading back flash page " + (page - firstPage + 1), 800);
@@ -351,7 +351,7 @@ namespace BelneLix
                 // caller sees.
                 try
                 {
-                    link.Write(new byte[] { 0x51, EOP });       // STK_LEAVE_PROGMODE
+                    link.Write(new byte[] { Stk500v1.STK_LEAVE_PROGMODE, EOP });
                     link.Sleep(50);
                     link.Drain();
                 }
@@ -369,7 +369,7 @@ namespace BelneLix
             for (int attempt = 0; attempt < 12; attempt++)
             {
                 link.Drain();
-                link.Write(new byte[] { 0x30, EOP });
+                link.Write(new byte[] { Stk500v1.STK_GET_SYNC, EOP });
                 byte[] reply = new byte[2];
                 int got = 0;
                 long deadline = Clock.Now + 400;
@@ -423,7 +423,7 @@ namespace BelneLix
         /// <summary>Signature bytes as a returned uppercase hex string ("1E950F").</summary>
         private string ReadSignature()
         {
-            link.Write(new byte[] { 0x75, EOP });          // STK_READ_SIGN
+            link.Write(new byte[] { Stk500v1.STK_READ_SIGN, EOP });
             Expect(INSYNC, "reading the chip signature", 800);
             byte[] sig = link.ReadExactly(3, 800, "reading the chip signature");
             Expect(OK, "reading the chip signature", 800);
@@ -440,7 +440,7 @@ namespace BelneLix
                 Universal(0x4D, 0x00, extByte, 0x00);     // extended address byte
                 extSent = extByte;
             }
-            Command(new byte[] { 0x55, (byte)wordAddress, (byte)(wordAddress >> 8), EOP },
+            Command(new byte[] { Stk500v1.STK_LOAD_ADDRESS, (byte)wordAddress, (byte)(wordAddress >> 8), EOP },
                     "setting the flash address", 800);
         }
 

@@ -4,6 +4,9 @@ using Xunit;
 
 namespace BelneLix.Tests
 {
+    // Not beside the other tests that plug a board in: the port hop would take their board,
+    // newly listed, for the bootloader.
+    [Collection("device jobs")]
     public class BossaTests
     {
         // The SAMD21 stand-in (stubs/board), in its SAM-BA bootloader as the 1200-baud touch leaves
